@@ -1,0 +1,491 @@
+using System.Globalization;
+using HouseholdBudget.Domain;
+using HouseholdBudget.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+namespace HouseholdBudget.Components
+{
+    /// <summary>
+    /// Dashboard panel that draws one month's net spending per budget as a pie, with filters for
+    /// income basis, member and budget group. A readout and a clickable legend show the selected
+    /// slice.
+    /// </summary>
+    public class SpendingPieChart : Microsoft.AspNetCore.Components.ComponentBase
+    {
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        {
+            __builder.OpenElement(0, "section");
+            __builder.AddAttribute(1, "class", "panel spending-pie-panel");
+            __builder.OpenElement(2, "div");
+            __builder.AddAttribute(3, "class", "section-heading");
+            __builder.OpenElement(4, "div");
+            __builder.AddMarkupContent(5, "<p class=\"eyebrow\">YOUR INCOME, IN PERSPECTIVE</p>");
+            __builder.AddMarkupContent(6, "<h2>Spending by budget</h2>");
+            __builder.OpenElement(7, "p");
+            __builder.AddAttribute(8, "class", "fine");
+            __builder.AddContent(9, Month.ToString("MMMM yyyy"));
+            __builder.AddMarkupContent(10, " · net spending after refunds");
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(11, "\n    ");
+            __builder.OpenElement(12, "div");
+            __builder.AddAttribute(13, "class", "pie-filters");
+            __builder.OpenElement(14, "label");
+            __builder.AddContent(15, "Income basis");
+            __builder.OpenElement(16, "select");
+            __builder.AddAttribute(17, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(basis));
+            __builder.AddAttribute(18, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(__value =>
+            {
+                // Changing any filter clears the selected slice, because its name may not exist,
+                // or may mean a different amount, under the new filter.
+                basis = __value;
+                return Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.InvokeAsynchronousDelegate(Clear);
+            }, basis), basis));
+            __builder.SetUpdatesAttributeName("value");
+            __builder.OpenElement(19, "option");
+            __builder.AddAttribute(20, "value", "actual");
+            __builder.AddMarkupContent(21, "Received · month to date");
+            __builder.CloseElement();
+            __builder.OpenElement(22, "option");
+            __builder.AddAttribute(23, "value", "expected");
+            __builder.AddMarkupContent(24, "Expected · projection");
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(25, "\n        ");
+            __builder.OpenElement(26, "label");
+            __builder.AddContent(27, "Member");
+            __builder.OpenElement(28, "select");
+            __builder.AddAttribute(29, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(member));
+            __builder.AddAttribute(30, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(__value =>
+            {
+                member = __value;
+                return Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.InvokeAsynchronousDelegate(Clear);
+            }, member), member));
+            __builder.SetUpdatesAttributeName("value");
+            __builder.OpenElement(31, "option");
+            __builder.AddAttribute(32, "value");
+            __builder.AddContent(33, "All members");
+            __builder.CloseElement();
+            foreach (string name in PeopleOperations.ReportingNames(State))
+            {
+                // The option has no value attribute, so the browser submits its text. The bound
+                // member value is therefore the reporting name itself.
+                __builder.OpenElement(34, "option");
+                __builder.AddContent(35, name);
+                __builder.CloseElement();
+            }
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(36, "\n        ");
+            __builder.OpenElement(37, "label");
+            __builder.AddContent(38, "Budget group");
+            __builder.OpenElement(39, "select");
+            __builder.AddAttribute(40, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(group));
+            __builder.AddAttribute(41, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(__value =>
+            {
+                group = __value;
+                return Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.InvokeAsynchronousDelegate(Clear);
+            }, group), group));
+            __builder.SetUpdatesAttributeName("value");
+            __builder.OpenElement(42, "option");
+            __builder.AddAttribute(43, "value");
+            __builder.AddContent(44, "All groups");
+            __builder.CloseElement();
+            foreach (string name in GroupOperations.Names(State))
+            {
+                __builder.OpenElement(45, "option");
+                __builder.AddContent(46, name);
+                __builder.CloseElement();
+            }
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(47, "\n    ");
+            __builder.AddMarkupContent(48, "<p class=\"fine\">Filters select spending. Income is the shared total for all members. Expected income uses your saved monthly plan; spending always uses recorded transactions.</p>");
+            // Data rebuilds the pie on every access, so it is read once here and the same result
+            // drives the wedges, totals, readout and legend in this render.
+            var data = Data;
+            var slices = data.Slices.ToList();
+            // The leftover slice is appended after the budget slices, so it is always the last
+            // wedge clockwise. It is skipped when Remaining is zero or negative.
+            if (data.Remaining > 0)
+            {
+                slices.Add(new SpendingSlice(RemainingLabel, "#E1E6DF", data.Remaining));
+            }
+            decimal running = 0;
+            __builder.OpenElement(49, "div");
+            __builder.AddAttribute(50, "class", "pie-layout");
+            __builder.OpenElement(51, "div");
+            __builder.OpenElement(52, "svg");
+            __builder.AddAttribute(53, "class", "spending-pie");
+            __builder.AddAttribute(54, "viewBox", "0 0 320 320");
+            __builder.AddAttribute(55, "role", "group");
+            __builder.AddAttribute(56, "aria-label", "Spending by budget pie chart");
+            // With a zero scale there is nothing to size wedges against, so a plain grey disc and
+            // a message are drawn instead.
+            if (data.Scale == 0)
+            {
+                __builder.AddMarkupContent(57, "<circle cx=\"160\" cy=\"160\" r=\"126\" fill=\"#E1E6DF\"></circle>");
+                __builder.AddMarkupContent(58, "<g><text x=\"160\" y=\"160\" text-anchor=\"middle\">No spending or income</text></g>");
+            }
+            foreach (var slice in slices)
+            {
+                // running is the fraction of the turn already used. Each wedge starts where the
+                // previous one ended, so the slice order sets the clockwise order.
+                decimal start = running;
+                decimal share = slice.Amount / data.Scale;
+                running += share;
+                __builder.OpenElement(59, "path");
+                __builder.AddAttribute(60, "d", Wedge(start, share));
+                __builder.AddAttribute(61, "fill", slice.Color);
+                __builder.AddAttribute(62, "stroke", "white");
+                __builder.AddAttribute(63, "stroke-width", "2");
+                __builder.AddAttribute(64, "tabindex", "0");
+                __builder.AddAttribute(65, "role", "button");
+                __builder.AddAttribute(66, "aria-label", Describe(slice, data.Scale));
+                __builder.AddAttribute(67, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => selected = slice.Name));
+                __builder.AddAttribute(68, "onfocus", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.FocusEventArgs>(this, () => selected = slice.Name));
+                __builder.AddAttribute(69, "onmouseenter", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => selected = slice.Name));
+                __builder.AddAttribute(70, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, e => SelectKey(e, slice.Name)));
+                __builder.OpenElement(71, "title");
+                __builder.AddContent(72, Describe(slice, data.Scale));
+                __builder.CloseElement();
+                __builder.CloseElement();
+            }
+            if (data.OverIncome)
+            {
+                __builder.AddMarkupContent(73, "<circle cx=\"160\" cy=\"160\" r=\"146\" fill=\"none\" stroke=\"#E1E6DF\" stroke-width=\"8\"></circle>\n                    ");
+                __builder.OpenElement(74, "circle");
+                __builder.AddAttribute(75, "cx", "160");
+                __builder.AddAttribute(76, "cy", "160");
+                __builder.AddAttribute(77, "r", "146");
+                __builder.AddAttribute(78, "fill", "none");
+                __builder.AddAttribute(79, "stroke", "#426B5B");
+                __builder.AddAttribute(80, "stroke-width", "8");
+                // With pathLength 100, the dash array is in percent of the circumference. For
+                // example, coverage 0.8 gives "80 100", an 80% arc. The grey ring drawn just
+                // before it shows the uncovered rest.
+                __builder.AddAttribute(81, "pathLength", "100");
+                __builder.AddAttribute(82, "stroke-dasharray", F((double)data.Coverage * 100) + " 100");
+                // SVG circle strokes start at 3 o'clock. Rotating by -90 moves the start to 12
+                // o'clock, which the caption below states.
+                __builder.AddAttribute(83, "transform", "rotate(-90 160 160)");
+                __builder.OpenElement(84, "title");
+                __builder.AddContent(85, "Income covers ");
+                __builder.AddContent(86, data.Coverage.ToString("P1"));
+                __builder.AddContent(87, " of selected spending");
+                __builder.CloseElement();
+                __builder.CloseElement();
+            }
+            __builder.CloseElement();
+            if (data.OverIncome)
+            {
+                __builder.OpenElement(88, "p");
+                __builder.AddAttribute(89, "class", "pie-coverage");
+                __builder.AddContent(90, "Income covers ");
+                __builder.OpenElement(91, "strong");
+                __builder.AddContent(92, data.Coverage.ToString("P1"));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(93, " of spending. The outer ring starts at 12 o’clock.");
+                __builder.CloseElement();
+            }
+            // The label must match the income basis chosen above: "expected" versus the received
+            // (actual) basis.
+            if (data.Income == 0)
+            {
+                __builder.OpenElement(94, "p");
+                __builder.AddAttribute(95, "class", "fine");
+                __builder.AddContent(96, "No ");
+                __builder.AddContent(97, basis == "expected" ? "expected" : "approved");
+                __builder.AddContent(98, " income for this month. ");
+                if (data.Spending > 0)
+                {
+                    __builder.AddMarkupContent(99, "<span>Slices show shares of spending; income coverage is 0%.</span>");
+                }
+                __builder.CloseElement();
+            }
+            __builder.CloseElement();
+            __builder.AddMarkupContent(100, "\n        ");
+            __builder.OpenElement(101, "div");
+            __builder.OpenElement(102, "div");
+            __builder.AddAttribute(103, "class", "pie-totals");
+            __builder.OpenElement(104, "div");
+            __builder.AddMarkupContent(105, "<small>Selected spending</small>");
+            __builder.OpenElement(106, "strong");
+            __builder.AddContent(107, data.Spending.ToString("C2"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.OpenElement(108, "div");
+            __builder.OpenElement(109, "small");
+            __builder.AddContent(110, basis == "expected" ? "Expected income" : "Approved income");
+            __builder.CloseElement();
+            __builder.OpenElement(111, "strong");
+            __builder.AddContent(112, data.Income.ToString("C2"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(113, "\n            ");
+            __builder.OpenElement(114, "p");
+            __builder.AddAttribute(115, "class", "fine");
+            __builder.AddContent(116, "Percentages are of ");
+            // This wording describes the divisor used for every percentage here, data.Scale. Keep
+            // the two in step if either changes.
+            __builder.AddContent(117, data.OverIncome ? "selected spending" : "income");
+            __builder.AddContent(118, ". Tap, hover, or focus a slice for details.");
+            __builder.CloseElement();
+            __builder.AddMarkupContent(119, "\n            ");
+            __builder.OpenElement(120, "div");
+            __builder.AddAttribute(121, "class", "pie-readout");
+            __builder.AddAttribute(122, "role", "status");
+            // selected holds a slice name, not an index. If no slice has that name under the
+            // current data, the prompt is shown instead of stale details.
+            __builder.AddContent(123,
+                    slices.FirstOrDefault(s => s.Name == selected) is { } s
+                        ? Describe(s, data.Scale)
+                        : "Choose a slice or budget below.");
+            __builder.CloseElement();
+            __builder.AddMarkupContent(124, "\n            ");
+            __builder.OpenElement(125, "div");
+            __builder.AddAttribute(126, "class", "pie-legend");
+            foreach (var slice in slices)
+            {
+                __builder.OpenElement(127, "button");
+                __builder.AddAttribute(128, "class", selected == slice.Name ? "selected" : "");
+                __builder.AddAttribute(129, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => selected = slice.Name));
+                __builder.OpenElement(130, "span");
+                __builder.AddAttribute(131, "class", "pie-swatch");
+                __builder.AddAttribute(132, "style", "background:" + slice.Color);
+                __builder.CloseElement();
+                __builder.OpenElement(133, "span");
+                __builder.AddContent(134, slice.Name);
+                __builder.CloseElement();
+                __builder.OpenElement(135, "strong");
+                __builder.AddContent(136, slice.Amount.ToString("C2"));
+                __builder.CloseElement();
+                __builder.OpenElement(137, "span");
+                __builder.AddContent(138, (slice.Amount / data.Scale).ToString("P1"));
+                __builder.CloseElement();
+                __builder.CloseElement();
+            }
+            __builder.CloseElement();
+            if (data.Spending == 0)
+            {
+                __builder.AddMarkupContent(139, "<p class=\"fine\">No spending matches these filters.</p>");
+            }
+            if (member.Length > 0 || group.Length > 0)
+            {
+                __builder.AddMarkupContent(140, "<p class=\"fine\">“Income outside this selection” includes unspent income and income available for other members or groups.</p>");
+            }
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(141, "\n    ");
+            __builder.AddMarkupContent(142, "<p class=\"fine\">Includes special-budget spending in the selected month, even when its target is outside the monthly overview. Ignored budgets, transfers, card payments, and savings contributions are excluded.</p>");
+            __builder.CloseElement();
+        }
+
+        [Parameter]
+        public HouseholdBudget.Domain.BudgetState State { get; set; } = new();
+        [Parameter]
+        public DateTime Month { get; set; }
+        string basis = "actual", member = "", group = "", selected = "";
+        /// <summary>
+        /// With a filter active, leftover income also includes income not attributed to the
+        /// selection, so the label changes to say so.
+        /// </summary>
+        string RemainingLabel => member.Length == 0 && group.Length == 0
+            ? "Remaining income"
+            : "Income outside this selection";
+        /// <summary>
+        /// Month is keyed as "yyyy-MM". An empty member or group means no filter on that field.
+        /// </summary>
+        SpendingPieData Data => SpendingPie.Build(
+            State,
+            Month.ToString("yyyy-MM"),
+            basis == "expected",
+            member,
+            group);
+        void Clear() => selected = "";
+        protected override void OnParametersSet()
+        {
+            // When State changes, a member or group that no longer exists falls back to "" (all).
+            // Otherwise the filter would match nothing and the select would show no matching
+            // option.
+            if (member.Length > 0 && !PeopleOperations.ReportingNames(State).Contains(member))
+            {
+                member = "";
+            }
+            if (group.Length > 0 && !GroupOperations.Names(State).Contains(group))
+            {
+                group = "";
+            }
+        }
+        void SelectKey(KeyboardEventArgs e, string name)
+        {
+            // Paths are given role="button" and tabindex 0. Enter or Space selects the slice, as a
+            // click would for keyboard users.
+            if (e.Key is "Enter" or " ")
+            {
+                selected = name;
+            }
+        }
+        /// <summary>
+        /// A non-positive scale shows 0% rather than dividing.
+        /// </summary>
+        static string Describe(SpendingSlice s, decimal scale)
+            => $"{s.Name}: {s.Amount:C2} · {(scale > 0 ? s.Amount / scale : 0):P1}";
+        /// <summary>
+        /// Uses the invariant culture so SVG coordinates always use '.' as the decimal point,
+        /// whatever the user's culture, and drops trailing zeros after four decimals.
+        /// </summary>
+        static string F(double n)
+            => n.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
+        static string Wedge(decimal start, decimal share)
+        {
+            // An SVG arc whose start and end points coincide draws nothing, so a slice covering
+            // the whole turn is drawn as two half-circle arcs through the top (160,34) and bottom
+            // (160,286) points.
+            if (share >= 1) return "M160 34 A126 126 0 1 1 160 286 A126 126 0 1 1 160 34 Z";
+            // Angles are fractions of a full turn shifted back a quarter turn, so a start of 0
+            // points to 12 o'clock. With start 0 and share 0.25, a = -π/2 gives (160,34) and b = 0
+            // gives (286,160).
+            double a = (double)start * Math.PI * 2 - Math.PI / 2;
+            double b = a + (double)share * Math.PI * 2;
+            // The large-arc flag is 1 only when the slice exceeds half the circle. The sweep flag
+            // is always 1, which with SVG's downward y axis draws clockwise.
+            return $"M160 160 L{F(160 + 126 * Math.Cos(a))} {F(160 + 126 * Math.Sin(a))} A126 126 0 {
+                (share > .5m ? 1 : 0)} 1 {F(160 + 126 * Math.Cos(b))} {
+                F(160 + 126 * Math.Sin(b))} Z";
+        }
+    }
+}
+namespace HouseholdBudget.Components
+{
+    /// <summary>
+    /// Settings panel that lists template budgets for the chosen type and adds the checked ones to
+    /// the store. Names already present, compared case-insensitively, are shown disabled.
+    /// </summary>
+    public class TemplateSettings : Microsoft.AspNetCore.Components.ComponentBase
+    {
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        {
+            __builder.OpenElement(0, "div");
+            __builder.AddAttribute(1, "class", "people-settings");
+            __builder.AddMarkupContent(2, "<p class=\"muted\">Start with suggestions for a household or business. Choose additions below. Existing budgets and their settings stay intact; new targets start at zero for you to set.</p>\n");
+            __builder.OpenElement(3, "label");
+            __builder.AddContent(4, "Template");
+            __builder.OpenElement(5, "select");
+            __builder.AddAttribute(6, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(type));
+            __builder.AddAttribute(7, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(__value =>
+            {
+                // Switching templates clears the checked names, since they belong to the other
+                // template's list.
+                type = __value;
+                return Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.InvokeAsynchronousDelegate(() => selected.Clear());
+            }, type), type));
+            __builder.SetUpdatesAttributeName("value");
+            __builder.OpenElement(8, "option");
+            __builder.AddAttribute(9, "value", "personal");
+            __builder.AddContent(10, "Personal / family");
+            __builder.CloseElement();
+            __builder.OpenElement(11, "option");
+            __builder.AddAttribute(12, "value", "business");
+            __builder.AddContent(13, "Business");
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            if (message.Length > 0)
+            {
+                __builder.OpenElement(14, "p");
+                __builder.AddAttribute(15, "role", "status");
+                __builder.AddAttribute(16, "class", "notice");
+                __builder.AddContent(17, message);
+                __builder.CloseElement();
+            }
+            foreach (var suggestion in BudgetTemplates.Get(type))
+            {
+                // Matching ignores case, so "Groceries" counts as existing when "groceries" is
+                // present.
+                bool exists = snapshot.Categories.Any(c => c.Name.Equals(suggestion.Name, StringComparison.OrdinalIgnoreCase));
+                __builder.OpenElement(18, "label");
+                __builder.AddAttribute(19, "class", "check-label");
+                __builder.OpenElement(20, "input");
+                __builder.AddAttribute(21, "type", "checkbox");
+                __builder.AddAttribute(22, "disabled", exists);
+                __builder.AddAttribute(23, "checked", selected.Contains(suggestion.Name));
+                // A checkbox change carries a bool. Any other value is treated as unchecked.
+                __builder.AddAttribute(24, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => Toggle(suggestion.Name, e.Value is bool v && v)));
+                __builder.CloseElement();
+                __builder.OpenElement(25, "span");
+                __builder.AddContent(26, suggestion.Name);
+                __builder.AddMarkupContent(27, " · ");
+                __builder.AddContent(28, suggestion.Group);
+                __builder.AddMarkupContent(29, " · ");
+                __builder.AddContent(30, suggestion.Goal ? "Goal" : "Limit");
+                __builder.AddContent(31, " ");
+                __builder.AddContent(32, exists ? "(already exists)" : "");
+                __builder.CloseElement();
+                __builder.CloseElement();
+            }
+            __builder.OpenElement(33, "button");
+            __builder.AddAttribute(34, "class", "primary");
+            __builder.AddAttribute(35, "disabled", selected.Count == 0);
+            __builder.AddAttribute(36, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Apply));
+            __builder.AddContent(37, "Add ");
+            __builder.AddContent(38, selected.Count);
+            __builder.AddContent(39, " selected budgets");
+            __builder.CloseElement();
+            __builder.AddMarkupContent(40, "<p class=\"fine\">Goals can use a fixed amount or percentage of expected income. Business templates are budgeting suggestions, not bookkeeping or tax calculations.</p>");
+            __builder.CloseElement();
+        }
+
+        [Inject]
+        BudgetStore Store { get; set; } = default!;
+        [Parameter]
+        public EventCallback Changed { get; set; }
+        HouseholdBudget.Domain.BudgetState snapshot = new();
+        string type = "personal";
+        string message = "";
+        HashSet<string> selected = new();
+        /// <summary>
+        /// The snapshot is read once here. It drives the "already exists" checks and supplies the
+        /// revision passed to Store.Update, so it must be re-read after each successful update.
+        /// </summary>
+        protected override void OnInitialized() => snapshot = Store.Read();
+        void Toggle(string name, bool value)
+        {
+            // selected is a set, so repeated checks or unchecks of the same name have no extra
+            // effect.
+            if (value) selected.Add(name);
+            else selected.Remove(name);
+        }
+        async Task Apply()
+        {
+            try
+            {
+                int count = 0;
+                // count is only set if Update runs the lambda. The message below reports whatever
+                // it holds afterwards.
+                Store.Update(s => count = BudgetTemplates.Apply(
+                    s,
+                    BudgetTemplates.Get(type).Where(c => selected.Contains(c.Name))),
+                    snapshot.Revision);
+                // Re-reading picks up the new budgets and the new revision before any further
+                // apply.
+                snapshot = Store.Read();
+                selected.Clear();
+                message = $"Added {count} budgets. Set their amounts on the Budgets page.";
+                // Changed is raised only after a successful update and message change, so the
+                // parent refreshes once per add.
+                await Changed.InvokeAsync();
+            }
+            catch (Exception ex)
+            {
+                // On failure the checked names and the old snapshot are kept, and the exception
+                // text is shown in the status notice.
+                message = ex.Message;
+            }
+        }
+    }
+}
