@@ -108,7 +108,7 @@ internal sealed class BudgetWindow : Form
                 {
                     // Ready only when the login page contains the app name, not merely when
                     // something answers on the port.
-                    ready = (await http.GetStringAsync($"{url}/login", closing.Token)).Contains("Brilemex");
+                    ready = (await http.GetStringAsync($"{url}/login", closing.Token)).Contains("Tallywoven");
                 }
                 catch (HttpRequestException)
                 {
@@ -176,7 +176,7 @@ internal sealed class BudgetWindow : Form
                 try
                 {
                     var text = await view.CoreWebView2.ExecuteScriptAsync("document.body.innerText");
-                    Finish(text.Contains("Brilemex", StringComparison.OrdinalIgnoreCase) ? "PASS desktop WebView rendered Brilemex login" : "FAIL desktop login content missing");
+                    Finish(text.Contains("Tallywoven", StringComparison.OrdinalIgnoreCase) ? "PASS desktop WebView rendered Brilemex login" : "FAIL desktop login content missing");
                 }
                 catch (Exception ex)
                 {

@@ -22,7 +22,7 @@ public partial class SpecialBudgets
     /// Purchases count net of refunds. Savings contributions count only for minimum goals, at full
     /// amount. A null buyer sums everyone.
     /// </summary>
-    private decimal Total(Category c, string? buyer = null) => snapshot.Transactions.Where(t => t.Category == c.Name && (t.Kind == TransactionKind.Purchase || (c.MinimumGoal && t.Kind == TransactionKind.SavingsContribution)) && (buyer is null || t.Buyer == buyer)).Sum(t => t.Amount - (t.Kind == TransactionKind.Purchase ? BudgetMath.Refunded(snapshot, t) : 0m));
+    private decimal Total(Category c, string? buyer = null) => snapshot.Transactions.Where(t => t.Category == c.Name && (t.Kind == TransactionKind.Expense || (c.MinimumGoal && t.Kind == TransactionKind.SavingsContribution)) && (buyer is null || t.Buyer == buyer)).Sum(t => t.Amount - (t.Kind == TransactionKind.Expense ? BudgetMath.Refunded(snapshot, t) : 0m));
     /// <summary>
     /// A zero target shows 100 once anything is spent. The result is clamped, so 150 of 100 gives
     /// "100". Invariant culture keeps the CSS width using a dot.

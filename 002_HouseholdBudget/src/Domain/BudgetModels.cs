@@ -123,7 +123,7 @@ public static class BudgetPeriods
 
     public static decimal Progress(BudgetState state, Category category, BudgetRange range, string? buyer = null) =>
         state.Transactions.Where(t => t.Category == category.Name && (buyer is null || t.Buyer == buyer) && t.Date >= range.Start && t.Date <= range.End &&
-            (t.Kind == TransactionKind.Spending || (category.MinimumGoal && t.Kind == TransactionKind.SavingsContribution))).Sum(t => t.Amount - (t.Kind == TransactionKind.Spending ? BudgetMath.Refunded(state, t) : 0));
+            (t.Kind == TransactionKind.Expense || (category.MinimumGoal && t.Kind == TransactionKind.SavingsContribution))).Sum(t => t.Amount - (t.Kind == TransactionKind.Expense ? BudgetMath.Refunded(state, t) : 0));
 }
 
 /// <summary>Paging and chosen order for transaction lists.</summary>
@@ -144,7 +144,7 @@ public sealed class Transaction
     public string MerchantKey { get; set; } = "";
     public string Original { get; set; } = "";
     public string Category { get; set; } = "Uncategorized";
-    public TransactionKind Kind { get; set; } = TransactionKind.Spending;
+    public TransactionKind Kind { get; set; } = TransactionKind.Expense;
     public string Buyer { get; set; } = "Alex";
     public string Account { get; set; } = "";
     public string AccountKey { get; set; } = "";
@@ -259,7 +259,7 @@ public sealed class BudgetState
     public List<MerchantRule> MerchantRules { get; set; } = [];
     public List<IncomeRule> IncomeRules { get; set; } = [];
     public List<DeletedTransaction> Deleted { get; set; } = [];
-    public int CustomRetentionDays { get; set; }
+    public int CustomRetentionDays { get; set; } = 14;
     public bool TutorialAcknowledged { get; set; }
     public string ColorScheme { get; set; } = "Sage";
     public bool DarkMode { get; set; }
@@ -271,8 +271,8 @@ public sealed class BudgetState
     public List<BudgetAccount> Accounts { get; set; } = [];
     public List<AccountBalance> BankBalances { get; set; } = [];
     public List<string> Groups { get; set; } = ["Debt", "Fixed", "Savings", "Goals", "Spending", "Fun", "Other"];
-    public List<BudgetMember> Members { get; set; }
-    public Dictionary<string, string> AccountBuyers { get; set; }
+    public List<BudgetMember> Members { get; set; } = [new() { Name = "Alex" }];
+    public Dictionary<string, string> AccountBuyers { get; set; } = [];
 
     /// <summary>
     /// This deep copy is a JSON round trip, so only the public properties that System.Text.Json

@@ -390,7 +390,7 @@ public sealed class BudgetStore
         }, before.Revision);
     }
 
-    public int Import(string id, bool acceptWarnings)
+    public int Import(string id, bool acceptWarnings = false)
     {
         var added = 0;
         Update(s =>

@@ -5,7 +5,7 @@ namespace HouseholdBudget.Services { public static class BudgetOperations {
     public static IEnumerable<Transaction> AllRows(BudgetState s)=>s.Transactions.Concat(s.Statements.Where(x=>!x.Imported).SelectMany(x=>x.Draft));
     // Every deposit type counts as a deposit when checking whether two rows
     // belong together.
-    public static bool IsDeposit(Transaction t)=>t.Kind==TransactionKind.Deposit||t.Kind==TransactionKind.BuildingProgram||t.Kind==TransactionKind.NonIncomeDeposit;
+    public static bool IsDeposit(Transaction t)=>t.Kind==TransactionKind.Deposit||t.Kind==TransactionKind.Income||t.Kind==TransactionKind.BuildingProgram||t.Kind==TransactionKind.NonIncomeDeposit;
     public static List<Transaction> Matches(BudgetState s,Transaction source)=>AllRows(s).Where(t=>t.Id!=source.Id&&!t.Duplicate&&t.MerchantKey==source.MerchantKey&&(IsDeposit(source)?IsDeposit(t):t.Kind==source.Kind)).OrderBy(t=>t.Date).ThenBy(t=>t.Account).ToList();
     public static void SaveEdit(BudgetState s,Transaction edit,bool isNew,IReadOnlyCollection<string> selected,bool remember){
         if(string.IsNullOrWhiteSpace(edit.Merchant))throw new InvalidOperationException("Enter a merchant or income source.");
@@ -97,7 +97,7 @@ namespace HouseholdBudget.Services { public static class BudgetOperations {
     /// Destination names match case-insensitively, and the existing spelling is adopted. Renaming a
     /// category to a different casing of its own name is rejected.
     /// </summary>
-    public static void ChangeCategory(BudgetState s,string from,string to,bool merge,bool moveBudget){to=to.Trim();if(Reserved(from))throw new InvalidOperationException("This category is used by the import system and cannot be removed or renamed.");if(to.Length is <1 or >60)throw new InvalidOperationException("Enter a category name of 1–60 characters.");if(from==to)throw new InvalidOperationException("Choose a different name or destination.");var source=s.Categories.Single(c=>c.Name==from);var existing=s.Categories.FirstOrDefault(c=>c.Name.Equals(to,StringComparison.OrdinalIgnoreCase));if(existing==source)throw new InvalidOperationException("Choose a different name.");if(existing!=null)to=existing.Name;
+    public static void ChangeCategory(BudgetState s,string from,string to,bool merge,bool moveBudget=false){to=to.Trim();if(Reserved(from))throw new InvalidOperationException("This category is used by the import system and cannot be removed or renamed.");if(to.Length is <1 or >60)throw new InvalidOperationException("Enter a category name of 1–60 characters.");if(from==to)throw new InvalidOperationException("Choose a different name or destination.");var source=s.Categories.Single(c=>c.Name==from);var existing=s.Categories.FirstOrDefault(c=>c.Name.Equals(to,StringComparison.OrdinalIgnoreCase));if(existing==source)throw new InvalidOperationException("Choose a different name.");if(existing!=null)to=existing.Name;
         if(!merge&&existing!=null)throw new InvalidOperationException("That category already exists. Use Move & remove to merge them.");
 
         // A saved bulk edit may have changed the same merchant/category data,

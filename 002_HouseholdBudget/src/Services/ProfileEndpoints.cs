@@ -87,7 +87,7 @@ public static class ProfileEndpoints
         var selected = context.Request.HasFormContentType ? context.Request.Form["username"].ToString() : "";
         // Changing the selected profile clears any typed password.
         var usernameField = create ? "<label>Username<input name='username' required maxlength='40' autocomplete='username' autocapitalize='none' spellcheck='false' autofocus></label>"
-            : "<label>Choose profile<select name='username' required autocomplete='username' autofocus onchange=\"this.form.elements.password.value='';\"><option value=''>Select a profile</option>" + string.Join("", profiles.Choices().Select(p => "<option value='" + Enc(p.Username) + "'" + (p.Username == selected ? " selected" : "") + ">" + Enc(p.DisplayName) + " (" + Enc(p.Username) + ")</option>")) + "</select></label>";
+            : "<label>Choose profile<select name='username' required autocomplete='username' autofocus onchange=\"this.form.elements.password.value='';\"><option value=''>Select a profile</option>" + string.Join("", profiles.Choices().Select(p => "<option value='" + Enc(p.Username) + "'" + (p.Username == selected ? " selected" : "") + ">" + Enc(p.Name) + " (" + Enc(p.Username) + ")</option>")) + "</select></label>";
         // The $$ raw string needs {{ }} for holes, so the single braces in the CSS stay literal.
         return Results.Content($$"""
 <!doctype html><html lang="en"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1"><title>{{Enc(title)}} · Tallywoven</title>

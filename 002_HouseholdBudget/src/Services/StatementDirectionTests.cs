@@ -21,7 +21,7 @@ public static class StatementDirectionTests
             // A change of 25.01 does not equal the amount 25, so no direction is inferred.
             Ng(StatementDirection.FromBalances(100, 74.99m, 25) == null, "Mismatch must not guess");
             // On a card the balance is debt, so 100 rising to 125 is outgoing.
-            Ng(StatementDirection.FromBalances(100, 125, 25, creditCard: true) == false, "Debt increase is outgoing");
+            Ng(StatementDirection.FromBalances(100, 125, 25, debt: true) == false, "Debt increase is outgoing");
 
             var state = new BudgetState();
             // Page two continues checking from 125 without a new beginning balance, while savings

@@ -1,4 +1,3 @@
-using HouseholdBudget.Panels;
 using Microsoft.AspNetCore.Components;
 using HouseholdBudget.Domain;
 using HouseholdBudget.Services;
@@ -22,12 +21,12 @@ public partial class Home : ComponentBase
             // StatementId. Any non-empty edit filter other than "edited" keeps only unedited rows.
             // Needs-category keeps only Purchase rows still in "Uncategorized". Review-only keeps
             // unreviewed Purchase, Income and Refund rows.
-            return rows.Where(t => (search.Length == 0 || $"{t.Merchant} {t.Original} {t.Notes} {t.Account}".Contains(search, StringComparison.OrdinalIgnoreCase)) && (buyerFilter == "" || t.Buyer == buyerFilter) && (categoryFilter == "" || t.Category == categoryFilter) && (kindFilter == "" || t.Kind.ToString() == kindFilter) && (!minimumAmount.HasValue || t.Amount >= minimumAmount) && (!maximumAmount.HasValue || t.Amount <= maximumAmount) && (!dateFrom.HasValue || t.Date >= dateFrom.Value) && (!dateTo.HasValue || t.Date <= dateTo.Value) && (accountFilter == "" || t.Account == accountFilter) && (sourceFilter == "" || t.StatementId == sourceFilter || sourceFilter == "manual" && t.StatementId == "") && (editFilter == "" || t.ManuallyEdited == (editFilter == "edited")) && (!needsCategory || (t.Kind == TransactionKind.Purchase ? t.Category == "Uncategorized" : false)) && (!reviewOnly || (!t.Reviewed && (t.Kind is TransactionKind.Purchase or TransactionKind.Income or TransactionKind.Refund))))
+            return rows.Where(t => (search.Length == 0 || $"{t.Merchant} {t.Original} {t.Notes} {t.Account}".Contains(search, StringComparison.OrdinalIgnoreCase)) && (buyerFilter == "" || t.Buyer == buyerFilter) && (categoryFilter == "" || t.Category == categoryFilter) && (kindFilter == "" || t.Kind.ToString() == kindFilter) && (!minimumAmount.HasValue || t.Amount >= minimumAmount) && (!maximumAmount.HasValue || t.Amount <= maximumAmount) && (!dateFrom.HasValue || t.Date >= dateFrom.Value) && (!dateTo.HasValue || t.Date <= dateTo.Value) && (accountFilter == "" || t.Account == accountFilter) && (sourceFilter == "" || t.StatementId == sourceFilter || sourceFilter == "manual" && t.StatementId == "") && (editFilter == "" || t.ManuallyEdited == (editFilter == "edited")) && (!needsCategory || (t.Kind == TransactionKind.Expense ? t.Category == "Uncategorized" : false)) && (!reviewOnly || (!t.Reviewed && (t.Kind is TransactionKind.Expense or TransactionKind.Income or TransactionKind.Refund))))
                 .ToList();
         }
     }
     private decimal Spend => BudgetMath.Purchases(state, Month);
-    private decimal OutcomeSpend => BudgetMath.Spent(state, Month, includeMinimumGoals: true);
+    private decimal OutcomeSpend => BudgetMath.Spent(state, Month, outcome: true);
     /// <summary>
     /// Ignored, minimum-goal and non-monthly categories are left out of the outcome budget.
     /// </summary>
@@ -36,7 +35,7 @@ public partial class Home : ComponentBase
     /// This sums the same categories as OutcomeBudget with minimum goals left out of spending. It
     /// goes negative when spending passes the budget.
     /// </summary>
-    private decimal OutcomeRemaining => OutcomeBudget - state.Categories.Where(c => !c.IgnoreInOutcome && !c.MinimumGoal && BudgetMath.Monthly(c)).Sum(c => BudgetMath.Spent(state, Month, c.Name, includeMinimumGoals: false));
+    private decimal OutcomeRemaining => OutcomeBudget - state.Categories.Where(c => !c.IgnoreInOutcome && !c.MinimumGoal && BudgetMath.Monthly(c)).Sum(c => BudgetMath.Spent(state, Month, c.Name));
     private decimal ApprovedDepositTotal => BudgetOrdering.ApprovedDeposits(state, Month);
     private decimal IncomeTotal => MonthTransactions.Where(t => t.Kind == TransactionKind.Income).Sum(t => t.Amount);
 
@@ -290,7 +289,7 @@ public partial class Home : ComponentBase
     /// </summary>
     private bool CanBulk => !isNew && editing is not null && OriginalEditing is not null && (BudgetOperations.IsDeposit(editing) && BudgetOperations.IsDeposit(OriginalEditing) || editing.Kind == OriginalEditing.Kind);
     private List<Transaction> BulkMatches => CanBulk ? BudgetOperations.Matches(state, OriginalEditing!) : [];
-    private int UncategorizedCount => state.Transactions.Count(t => t.Kind == TransactionKind.Purchase && t.Category == "Uncategorized");
+    private int UncategorizedCount => state.Transactions.Count(t => t.Kind == TransactionKind.Expense && t.Category == "Uncategorized");
     private void FindUncategorized()
     {
         // All months is switched on and every other filter is cleared, so the list shows the same

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using HouseholdBudget.Domain;
-using HouseholdBudget.Parsing;
 using HouseholdBudget.Services;
 using System.IO.Compression;
 using UglyToad.PdfPig;

@@ -51,21 +51,4 @@ public partial class Home
 
     [SupplyParameterFromQuery(Name = "budget")]
     public string? RequestedBudgets { get; set; }
-    protected override async Task OnInitializedAsync()
-    {
-        // Retention runs before the category check, so categories are ensured against the
-        // transactions that remain after pruning.
-        state = await BudgetStore.LoadAsync();
-        state = TransactionManagement.ApplyRetention(state);
-        state = BudgetOperations.EnsureKnownCategories(state);
-        Restore(BudgetStore.FilterPreferences);
-        // Only a first run without saved state writes the loaded, normalized state back; an
-        // existing save is not rewritten during initialization.
-        if (!BudgetStore.HasSavedState)
-        {
-            await BudgetStore.SaveAsync(state);
-            BudgetStore.CommitSaved();
-        }
-        Plaid = new PlaidService(BudgetRuntime.BusinessToken);
-    }
 }

@@ -9,9 +9,41 @@ using System.Text.Json;
 
 namespace HouseholdBudget.Components.Pages;
 
-[Route("/")]
 public partial class Home : ComponentBase
 {
+    [Inject] private BudgetStore Store { get; set; } = null!;
+    [Inject] private IJSRuntime JS { get; set; } = null!;
+    [Inject] private PlaidSandboxService Plaid { get; set; } = null!;
+    private BudgetState state = new();
+    private MonthPlan plan = new();
+    private readonly string[] tabs = ["Statements", "Transactions", "Budgets", "Outcome", "Income", "Accounts", "Settings"];
+    private string activeTab = "Statements";
+    private DateTime monthInput = DateTime.Today;
+    private DateOnly periodReference = DateOnly.FromDateTime(DateTime.Today);
+    private BudgetSchedule scheduleDraft = new();
+    private string budgetBaseline = "";
+    private string message = "", editError = "", categoryError = "", managementError = "", selectionError = "";
+    private string search = "", buyerFilter = "", kindFilter = "", accountFilter = "", sourceFilter = "", editFilter = "", categoryFilter = "";
+    private string selectedStatementId = "", removeStatementId = "", pdfRemovalId = "", categorySource = "", categoryDestination = "", categoryMode = "rename";
+    private string selectionAction = "", bulkCategory = "", draggedBudget = "", newCategory = "";
+    private DateTime newSpecialStart = DateTime.Today, newSpecialEnd = DateTime.Today;
+    private HashSet<string> selectedTransactions = [], bulkSelected = [];
+    private readonly GridState transactionView = new();
+    private Dictionary<string, bool> purchaseBudgetSelection = [];
+    private readonly Queue<PendingPdf> uploadConflicts = new();
+    /// <summary>
+    /// One step per tab, in tab order; each step opens its tab.
+    /// </summary>
+    private readonly (string Tab, string title, string body)[] tutorial =
+    [
+        ("Statements", "Start with your statements", "Upload MACU, USAA or American Express PDFs. Review each import, fix anything that looks wrong, then import it."),
+        ("Transactions", "Check the details", "Search and filter every transaction, fix categories and buyers, and let Tallywoven remember a merchant for next time."),
+        ("Budgets", "Make a plan", "Set a fixed amount or a share of expected income for each category, then save the budget for this period."),
+        ("Outcome", "See the bigger picture", "Compare spending with your plan, see where the money went and how each of you contributed."),
+        ("Income", "Approve your income", "Classify deposits as income or non-income, and save a rule so matching deposits are handled for you."),
+        ("Accounts", "Know your balances", "See statement balances, who owns each account, and set goals for your savings."),
+        ("Settings", "Make it yours", "Add people, groups, templates and rules, restore deleted transactions, and download a backup.")
+    ];
     private DateOnly? dateFrom, dateTo;
     private bool includeProtected;
     private bool selectionReview;
@@ -23,7 +55,7 @@ public partial class Home : ComponentBase
     private bool purchaseBudgetsOpen;
     private bool busy, isError, reviewOnly, acceptWarnings, confirmRestore, isNew, isDraft, rememberMerchant, rememberIncome;
     private Transaction? editing;
-    private List<SummaryDuplicate> summaryCopies = [];
+    private List<SummaryDuplicate>? summaryCopies;
     private long summaryRevision;
     private bool allMonths, needsCategory;
     private decimal? minimumAmount, maximumAmount;
@@ -210,9 +242,9 @@ public partial class Home : ComponentBase
         // When the kind implies the opposite direction, it becomes Income or Purchase to match;
         // kinds with no direction stay.
         if (editing.MoneyIn is bool money && TransactionFlow.KindDirection(editing.Kind) is bool kind && money != kind)
-            editing.Kind = money ? TransactionKind.Income : TransactionKind.Purchase;
+            editing.Kind = money ? TransactionKind.Income : TransactionKind.Expense;
         // Only purchases can be subscriptions.
-        if (editing != null && editing.Kind != TransactionKind.Purchase) editing.Subscription = false;
+        if (editing != null && editing.Kind != TransactionKind.Expense) editing.Subscription = false;
         ResetBulk();
     }
 
@@ -220,7 +252,7 @@ public partial class Home : ComponentBase
     {
         if (editing != null && TransactionFlow.IsManual(editing) && TransactionFlow.KindDirection(editing.Kind) is bool isMoneyIn)
             editing.MoneyIn = isMoneyIn;
-        if (editing != null && editing.Kind != TransactionKind.Purchase)
+        if (editing != null && editing.Kind != TransactionKind.Expense)
             editing.Subscription = false;
         ResetBulk();
     }
