@@ -141,7 +141,7 @@ sealed class BudgetApp : NSApplicationDelegate
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(1) };
             bool ready = false;
             // Waits at most 90 rounds of up to a 1 s request plus a 500 ms pause, so roughly 45 to
-            // 135 s. Only a page containing "Brilemex" counts as ready, so another program
+            // 135 s. Only a page containing "Tallywoven" counts as ready, so another program
             // answering on the port is not mistaken for the server.
             for (int attempt = 0; attempt < 90 && !stopping.IsCancellationRequested; attempt++)
             {
@@ -152,7 +152,7 @@ sealed class BudgetApp : NSApplicationDelegate
                 try
                 {
                     var html = await client.GetStringAsync(Address + "/login", stopping.Token);
-                    ready = html.Contains("Brilemex");
+                    ready = html.Contains("Tallywoven");
                 }
                 catch (HttpRequestException) { }
                 catch (TaskCanceledException) when (!stopping.IsCancellationRequested) { }

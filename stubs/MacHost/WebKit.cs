@@ -102,6 +102,7 @@ public sealed class WKWebView(CGRect frame, WKWebViewConfiguration configuration
         {
             Url = baseUrl;
             text = InnerText(html);
+            Report();
             Delegate.DidFinishNavigation(this, navigation);
         });
         return navigation;
@@ -196,8 +197,12 @@ public sealed class WKWebView(CGRect frame, WKWebViewConfiguration configuration
         }
         Url = url;
         text = pageText;
+        Report();
         Delegate.DidFinishNavigation(this, navigation);
     }
+
+    /// <summary>There is no screen: the view says on the console what it now shows.</summary>
+    void Report() => Console.WriteLine($"[web view] {Url?.AbsoluteString ?? "markup"}: {(text.Length > 80 ? text[..80] + "…" : text)}");
 
     /// <summary>The text a reader sees in the body: no tags, scripts, styles or comments; spaces collapsed.</summary>
     static string InnerText(string html)

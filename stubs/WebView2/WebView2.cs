@@ -1,11 +1,12 @@
 // Stands in for Microsoft.Web.WebView2.WinForms.WebView2, the Windows Forms control that hosts the Edge WebView2
 // browser. This control shows the text of the page its CoreWebView2 (stubs/WebView2/CoreWebView2.cs) loaded, in a
-// read-only text box that fills it.
+// read-only text box that fills it. It is a UserControl: under Mono a multiline text box docked in a plain Control
+// keeps a single line's height.
 namespace Microsoft.Web.WebView2.WinForms;
 
 using Microsoft.Web.WebView2.Core;
 
-public class WebView2 : Control
+public class WebView2 : UserControl
 {
     private readonly TextBox page = new() { Multiline = true, Dock = DockStyle.Fill, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = SystemColors.Window };
 
