@@ -38,7 +38,7 @@ internal sealed class BudgetWindow : Form
         navigation.Items.Add(back);
         navigation.Items.Add(home);
         Controls.Add(navigation);
-        navigation.BringToFront();
+        navigation.SendToBack();
         back.Click += (_, _) =>
         {
             if (view.CoreWebView2?.CanGoBack == true)

@@ -23,6 +23,18 @@ public class WebView2 : UserControl
         return Task.CompletedTask;
     }
 
+    // Alt+Left goes back, as in the browser this stands in for.
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    {
+        if (keyData == (Keys.Alt | Keys.Left) && CoreWebView2 != null)
+        {
+            CoreWebView2.GoBack();
+            return true;
+        }
+
+        return base.ProcessCmdKey(ref msg, keyData);
+    }
+
     protected override void Dispose(bool disposing)
     {
         if (disposing)
