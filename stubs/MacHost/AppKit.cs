@@ -41,8 +41,10 @@ public sealed class NSApplication : NSObject
         foreach (var signal in new[] { PosixSignal.SIGINT, PosixSignal.SIGTERM })
             signals.Add(PosixSignalRegistration.Create(signal, context =>
             {
-                context.Cancel = true;
-                queue.Add(SharedApplication.CloseWindows);
+                // With no window open (never shown, or kept running after the last one closed) the signal
+                // ends the process as usual.
+                context.Cancel = SharedApplication.Windows.Count > 0;
+                if (context.Cancel) queue.Add(SharedApplication.CloseWindows);
             }));
         SharedApplication.Delegate?.DidFinishLaunching(new NSNotification());
         foreach (var action in queue.GetConsumingEnumerable())

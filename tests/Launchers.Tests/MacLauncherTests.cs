@@ -4,8 +4,6 @@ using Xunit;
 
 namespace Launchers.Tests;
 
-// Both launchers serve on 127.0.0.1:5187, so their tests share one collection and never run at the same time.
-[Collection("Desktop launchers on port 5187")]
 public class MacLauncherTests
 {
     [Fact]
