@@ -7,6 +7,8 @@ using HouseholdBudget.Services;
 using Microsoft.AspNetCore.DataProtection;
 
 var builder = WebApplication.CreateBuilder(args);
+// The statements are US bank statements: amounts show as dollars whatever the machine's locale.
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("en-US");
 // --BudgetRoot holds the profiles and App_Data; --BudgetUrl is the one address the server listens on.
 var root = Path.GetFullPath(builder.Configuration["BudgetRoot"] ?? builder.Environment.ContentRootPath);
 if (builder.Configuration["BudgetUrl"] is { Length: > 0 } url) builder.WebHost.UseUrls(url);
