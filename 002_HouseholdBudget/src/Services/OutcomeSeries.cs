@@ -17,6 +17,8 @@ public static class OutcomeSeries
         // month.
         decimal Budget(DateOnly date) { var plan = BudgetMath.Plan(s, date.ToString("yyyy-MM")); return categories.Sum(c => BudgetMath.Target(plan, c)); }
         decimal Spent(DateOnly date, bool cumulative) => s.Transactions.Where(t => t.Kind == TransactionKind.Expense && names.Contains(t.Category) && t.Month == date.ToString("yyyy-MM") && (!cumulative || t.Date <= date)).Sum(t => t.Amount - BudgetMath.Refunded(s, t));
+        // No month comes before January of year 1, which a cleared or half-typed month picker gives.
+        months = Math.Min(months, (start.Year - 1) * 12 + start.Month);
         return daily ? Enumerable.Range(1, DateTime.DaysInMonth(month.Year, month.Month)).Select(day => { var date = start.AddDays(day - 1); return new OutcomePoint(date, Budget(date), Spent(date, true)); }).ToList()
             : Enumerable.Range(0, months).Select(i => { var date = start.AddMonths(i - months + 1); return new OutcomePoint(date, Budget(date), Spent(date, false)); }).ToList();
     }

@@ -427,6 +427,8 @@ public partial class Home : ComponentBase
     {
         if (!BudgetDirty) { Refresh(); return; }
         var plan = this.plan; var categories = state.Categories; var baseline = budgetBaseline; Refresh();
+        // A budget added meanwhile (such as a new special budget) takes its target from the fresh plan.
+        foreach (var target in this.plan.Targets) plan.Targets.TryAdd(target.Key, target.Value);
         this.plan = plan;
         foreach (var category in state.Categories)
         {
