@@ -176,7 +176,7 @@ internal sealed class BudgetWindow : Form
                 try
                 {
                     var text = await view.CoreWebView2.ExecuteScriptAsync("document.body.innerText");
-                    Finish(text.Contains("Tallywoven", StringComparison.OrdinalIgnoreCase) ? "PASS desktop WebView rendered Brilemex login" : "FAIL desktop login content missing");
+                    Finish(text.Contains("Tallywoven", StringComparison.OrdinalIgnoreCase) ? "PASS desktop WebView rendered Tallywoven login" : "FAIL desktop login content missing");
                 }
                 catch (Exception ex)
                 {
