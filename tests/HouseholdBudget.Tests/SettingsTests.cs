@@ -51,6 +51,7 @@ public class SettingsTests : BunitContext
         Assert.Empty(home.FindAll(".tutorial-coach"));
 
         section("Appearance");
+        Assert.Equal("Sage", home.Find(".theme-choice[aria-pressed=true] strong").TextContent);
         Press(home, "Ocean");
         home.Find(".appearance-mode input").Change(true);
         Assert.True(home.Find(".app-shell").GetAttribute("data-theme") == "ocean" && home.Find(".app-shell").GetAttribute("data-mode") == "dark");

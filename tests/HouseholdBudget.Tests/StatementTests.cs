@@ -71,9 +71,12 @@ public class StatementTests : BunitContext
         Assert.Empty(home.FindAll("[aria-label='Replace existing PDF']"));
         Assert.Single(store.Read().Statements);
 
+        // The library lists the newest period first by its date, not its text.
+        store.Update(s => s.Statements[0].Period = "January 2027");
         Press(home, "Load supplied statements");
         home.WaitForAssertion(() => Assert.Equal("supplied.pdf", home.Find(".review-panel h2").TextContent));
         Settle(home);
+        Assert.Equal("usaa.pdf", home.Find("article.statement-card h3").TextContent);
 
         // Remove import: the rows go to Deleted and the draft comes back from the kept PDF.
         Press(home, "Remove import");
@@ -89,6 +92,10 @@ public class StatementTests : BunitContext
         var supplied = store.Read().Statements.Single(s => s.FileName == "supplied.pdf");
         Assert.True(supplied.PdfDeleted && !File.Exists(store.StatementPath(supplied.Id)));
         Assert.Equal(1, home.FindAll("article.statement-card").Count);
+
+        // The import moved the budget period to the month of the statement's first row.
+        Press(home, "03Budgets");
+        Assert.Equal("Aug 1, 2026 – Aug 31, 2026", home.Find(".period-navigation span").TextContent);
     }
 
     [Fact]

@@ -261,7 +261,7 @@ public sealed class BudgetState
     public List<DeletedTransaction> Deleted { get; set; } = [];
     public int CustomRetentionDays { get; set; } = 14;
     public bool TutorialAcknowledged { get; set; }
-    public string ColorScheme { get; set; } = "Sage";
+    public string ColorScheme { get; set; } = "sage";
     public bool DarkMode { get; set; }
     public List<string> CategoryOrder { get; set; } = [];
     public Dictionary<string, bool> PurchaseTotalBudgets { get; set; } = [];

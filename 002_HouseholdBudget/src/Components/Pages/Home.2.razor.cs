@@ -142,8 +142,8 @@ public partial class Home : ComponentBase
             // statement's earliest draft row.
             var first = SelectedStatement?.Draft.OrderBy(t => t.Date).FirstOrDefault()?.Date;
             int count = Store.Import(selectedStatementId, acceptWarnings);
-            if (first.HasValue) monthInput = new DateTime(first.Value.Year, first.Value.Month, 1);
-            selectedStatementId = ""; Refresh();
+            selectedStatementId = "";
+            if (first.HasValue) { monthInput = new DateTime(first.Value.Year, first.Value.Month, 1); MonthChanged(); } else Refresh();
             Notify($"Imported {count} transactions. Open Transactions to review categories, and Income to approve deposits.");
         }
         catch (Exception ex) { Notify(ex.Message, true); }
