@@ -9,11 +9,7 @@ public class MacLauncherTests
     [Fact]
     public async Task SmokeRunRendersLoginAndStopsServer()
     {
-        var testDir = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        var configuration = Directory.GetParent(testDir)!.Name;
-        var root = testDir;
-        while (!Directory.Exists(Path.Combine(root, "001_part"))) root = Path.GetDirectoryName(root)!;
-        var dir = Path.Combine(root, "001_part", "bin", configuration, "net10.0");
+        var dir = WindowsLauncherTests.LauncherOutput("net10.0").Dir;
         var server = Path.Combine(dir, "app", "HouseholdBudget");
         Assert.True(File.Exists(server), "the build did not place the server at " + server);
         using (var probe = new TcpClient())

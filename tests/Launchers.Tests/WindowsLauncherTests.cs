@@ -7,14 +7,20 @@ namespace Launchers.Tests;
 // its app/ folder), plus mono, xvfb and xauth. Its smoke run uses 127.0.0.1:5193, not the Mac launcher's port.
 public class WindowsLauncherTests
 {
-    [Fact]
-    public void SmokeRunUnderMonoAndXvfbPassesAndStopsServer()
+    /// <summary>A launcher's build output for the configuration this test project was built in.</summary>
+    internal static (string Dir, string Configuration) LauncherOutput(string framework)
     {
         var testDir = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
         var configuration = Directory.GetParent(testDir)!.Name;
         var root = testDir;
         while (!Directory.Exists(Path.Combine(root, "001_part"))) root = Path.GetDirectoryName(root)!;
-        var dir = Path.Combine(root, "001_part", "bin", configuration, "net48");
+        return (Path.Combine(root, "001_part", "bin", configuration, framework), configuration);
+    }
+
+    [Fact]
+    public void SmokeRunUnderMonoAndXvfbPassesAndStopsServer()
+    {
+        var (dir, configuration) = LauncherOutput("net48");
         var server = Path.Combine(dir, "app", "HouseholdBudget.exe");
         Assert.True(File.Exists(Path.Combine(dir, "BudgetWindow.exe")) && File.Exists(server), $"build first: dotnet build 001_part/BudgetWindow.csproj -c {configuration}");
         var result = Path.Combine(dir, "smoke-result.txt");
