@@ -97,20 +97,33 @@ public class BudgetTests : BunitContext
         var week = BudgetPeriods.Range(store.Read().Schedule, DateOnly.FromDateTime(DateTime.Today));
         home.Find("[aria-label='Next budget period']").Click();
         Assert.Equal($"{week.Start.AddDays(7):MMM d, yyyy} – {week.End.AddDays(7):MMM d, yyyy}", home.Find(".period-navigation span").TextContent);
+        // A share of income saved for a pay period goes with its category's rename.
+        Press(home, "Save budget");
+        home.Find("[aria-label='Manage category Rent']").Click();
+        home.Find(".modal input[maxlength='60']").Input("Housing");
+        Press(home, "Apply category change");
+        Assert.Equal("25", home.Find("[aria-label='Income percentage for Housing']").GetAttribute("value"));
 
-        // Special budgets: edit, reorder, archive.
+        // Special budgets: edit (a rename keeps the purchases-total choice), reorder, archive.
+        Press(home, "02Transactions");
+        home.Find("[aria-label='Choose budgets included in purchases total']").Click();
+        home.FindAll(".modal label.check-label").Single(l => l.TextContent.StartsWith("Trip")).QuerySelector("input")!.Change(false);
+        Press(home, "Save selection");
+        Press(home, "03Budgets");
         Press(home, "＋ New special budget");
         home.Find(".special-modal input[maxlength='60']").Input("Wedding");
         Press(home, "Save plan");
         home.Find("[aria-label='Edit special budget Trip']").Click();
+        home.Find(".special-modal input[maxlength='60']").Input("Travel");
         home.Find(".special-modal input[type=number]").Change("360");
         Press(home, "Save plan");
         home.Find("#special-budgets [aria-label='Reorder Wedding']").DragStart();
         home.FindAll(".special-card")[0].Drop();
         home.FindAll(".special-card")[0].QuerySelectorAll("button").First(b => b.TextContent == "Archive budget").Click();
         state = store.Read();
-        Assert.True(state.Categories.Single(c => c.Name == "Trip").TotalTarget == 360 && state.Categories.Single(c => c.Name == "Wedding").Archived);
-        Assert.True(state.CategoryOrder.IndexOf("Wedding") < state.CategoryOrder.IndexOf("Trip"));
+        Assert.True(state.Categories.Single(c => c.Name == "Travel").TotalTarget == 360 && state.Categories.Single(c => c.Name == "Wedding").Archived);
+        Assert.True(!state.PurchaseTotalBudgets.ContainsKey("Trip") && !state.PurchaseTotalBudgets["Travel"]);
+        Assert.True(state.CategoryOrder.IndexOf("Wedding") < state.CategoryOrder.IndexOf("Travel"));
     }
 
     [Fact]

@@ -69,6 +69,10 @@ public class SettingsTests : BunitContext
 
         section("Budget groups");
         home.Find(".people-add input").Change("Kids");
+        // A change from another window fails the first try only.
+        store.Update(_ => { });
+        Press(home, "Add group");
+        Assert.Equal("The budget changed in another window. Refresh and try again.", home.Find(".people-settings [role=alert]").TextContent);
         Press(home, "Add group");
         row("Kids", "Rename");
         home.Find(".people-add input").Change("Children");

@@ -129,6 +129,9 @@ public class StatementTests : BunitContext
         store.Update(s => ReleaseOperations.Delete(s, [s.Transactions[0].Id]));
         store.RemoveImport(first.Id, store.Read().Revision);
         Assert.Equal(4, store.Import(first.Id));
+        // Once its PDF is deleted for good, the import can still be removed.
+        store.DeleteStatementPdf(first.Id, store.Read().Revision);
+        Assert.Equal(4, store.RemoveImport(first.Id, store.Read().Revision));
     }
 
     [Fact]

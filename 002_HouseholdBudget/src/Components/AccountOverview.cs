@@ -217,7 +217,7 @@ public class AccountOverview : ComponentBase
       builder.AddContent(41, (row.Posted ?? row.Date).ToString("MMM d, yyyy"));
       builder.CloseElement();
       builder.OpenElement(42, "td");
-      builder.AddContent(43, row.BalanceAfter?.ToString("C2"));
+      builder.AddContent(43, Amount(row.BalanceAfter, latest?.Currency ?? "USD"));
       builder.CloseElement();
       builder.OpenElement(44, "td");
       builder.AddContent(45, row.Merchant);

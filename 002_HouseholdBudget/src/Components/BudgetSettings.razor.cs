@@ -486,7 +486,8 @@ public class BudgetSettings : ComponentBase
             using var stream = new MemoryStream();
             // The upload limit is 314,572,800 bytes (300 × 1024 × 1024, 300 MiB). The whole file
             // is buffered in memory, and ToArray copies it again before Store.Restore.
-            await e.File.OpenReadStream(314_572_800, CancellationToken.None).CopyToAsync(stream);
+            await using var upload = e.File.OpenReadStream(314_572_800, CancellationToken.None);
+            await upload.CopyToAsync(stream);
             Store.Restore(stream.ToArray());
             await Reload();
             // Resync the form with the restored retention so it doesn't show the old value. Untick

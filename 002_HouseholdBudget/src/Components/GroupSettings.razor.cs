@@ -64,6 +64,8 @@ partial class GroupSettings
         catch (Exception ex)
         {
             error = ex.Message;
+            // A stale revision fails only once: the next try works on the stored budget.
+            snapshot = Store.Read();
         }
     }
 }

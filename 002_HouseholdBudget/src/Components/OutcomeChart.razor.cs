@@ -99,7 +99,7 @@ public class OutcomeChart : ComponentBase
             builder.AddAttribute(34, "value", BindConverter.FormatValue(count));
             // The binder parses the selected string to an int. Only 3, 6, 12 or 24 can arrive from
             // these options.
-            builder.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder(this, value => count = value, count));
+            builder.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder(this, value => { count = value; hovered = null; }, count));
             builder.SetUpdatesAttributeName("value");
             builder.OpenElement(36, "option"); builder.AddAttribute(37, "value", "3"); builder.AddContent(38, "3 months"); builder.CloseElement();
             builder.OpenElement(39, "option"); builder.AddAttribute(40, "value", "6"); builder.AddContent(41, "6 months"); builder.CloseElement();

@@ -48,10 +48,11 @@ public partial class SpecialBudgets
         {
             var saved = BudgetState.Copy(edit!); saved.Name = saved.Name.Trim();
             if (saved.Name.Length is < 1 or > 60) throw new InvalidOperationException("Enter a name of 1–60 characters.");
-            // A rename rewrites the old name in live and deleted rows, the order list and merchant
-            // rules, then replaces the category. Plan targets under the old name are dropped. The
-            // duplicate check ignores case, but keeping the original exact name is allowed.
-            Store.Update(s => { if (s.Categories.Any(c => c.Name.Equals(saved.Name, StringComparison.OrdinalIgnoreCase) && c.Name != original)) throw new InvalidOperationException("That category name already exists."); if (original != "") { foreach (var row in BudgetOperations.AllRows(s).Concat(s.Deleted.Select(d=>d.Row)).Where(t=>t.Category==original)) row.Category = saved.Name; s.CategoryOrder = s.CategoryOrder.Select(n=>n==original?saved.Name:n).ToList(); foreach (var rule in s.MerchantRules.Where(r=>r.Category==original)) rule.Category=saved.Name; foreach (var plan in s.Plans) plan.Targets.Remove(original); s.Categories.RemoveAll(c=>c.Name==original); } s.Categories.Add(saved); s.LastBulkEdit=null; }, snapshot.Revision); edit = null; snapshot = Store.Read(); await Changed.InvokeAsync(); }
+            // A rename rewrites the old name in live and deleted rows, the order list, merchant
+            // rules and the purchases-total choice, then replaces the category. Plan targets under
+            // the old name are dropped. The duplicate check ignores case, but keeping the original
+            // exact name is allowed.
+            Store.Update(s => { if (s.Categories.Any(c => c.Name.Equals(saved.Name, StringComparison.OrdinalIgnoreCase) && c.Name != original)) throw new InvalidOperationException("That category name already exists."); if (original != "") { foreach (var row in BudgetOperations.AllRows(s).Concat(s.Deleted.Select(d=>d.Row)).Where(t=>t.Category==original)) row.Category = saved.Name; s.CategoryOrder = s.CategoryOrder.Select(n=>n==original?saved.Name:n).ToList(); foreach (var rule in s.MerchantRules.Where(r=>r.Category==original)) rule.Category=saved.Name; if (s.PurchaseTotalBudgets.Remove(original, out var total)) s.PurchaseTotalBudgets[saved.Name] = total; foreach (var plan in s.Plans) plan.Targets.Remove(original); s.Categories.RemoveAll(c=>c.Name==original); } s.Categories.Add(saved); s.LastBulkEdit=null; }, snapshot.Revision); edit = null; snapshot = Store.Read(); await Changed.InvokeAsync(); }
         catch (Exception ex) { error = ex.Message; }
     }
     private async Task DeleteBudget()

@@ -102,14 +102,14 @@ public static class BudgetPeriods
 
     public static MonthPlan Plan(BudgetState state, BudgetRange range)
     {
-        if (state.Schedule.Frequency == "calendar") return BudgetMath.Plan(state, range.Start.ToString("yyyy-MM"));
+        if (state.Schedule.Frequency == "calendar") return BudgetMath.Plan(state, range.Start.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture));
         // The result is returned as a copy, so edits by the caller never reach the stored plan.
         if (state.PeriodPlans.TryGetValue(range.Key, out var plan)) return BudgetState.Copy(plan);
         // Keys start with the start date in yyyy-MM-dd form, so an ordinal comparison picks the
         // latest saved plan that begins before this range.
         var source = state.PeriodPlans.Where(p => string.CompareOrdinal(p.Key, range.Key) < 0).OrderByDescending(p => p.Key).FirstOrDefault().Value;
-        var generated = source is null ? BudgetMath.Plan(state, range.Start.ToString("yyyy-MM")) : BudgetState.Copy(source);
-        generated.Month = range.Start.ToString("yyyy-MM");
+        var generated = source is null ? BudgetMath.Plan(state, range.Start.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture)) : BudgetState.Copy(source);
+        generated.Month = range.Start.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
         foreach (var category in state.Categories)
         {
             // A target set for this exact range always wins. PeriodAmount applies only when there

@@ -76,8 +76,10 @@ public static class AmexStatementTests
             var transfers = reader.ParseLines(bidirectional, "transfers.pdf", new(), "test");
             Assert(transfers.Draft.Count(t => t.Kind == TransactionKind.Transfer) == 2 && !transfers.HasParseErrors, "AMEX Send funding and returns are transfers with reconciled directions");
             var repeated = BudgetState.Copy(lines);
-            // Two extra $10 charges give 170 new charges and 100 − 70 + 170 + 5 + 2 = 207.
-            repeated[0][6] = "New Charges +$170.00"; repeated[0][9] = "New Balance $207.00";
+            // Two extra $10 charges give 170 new charges, 100 − 70 + 170 + 5 + 2 = 207 and 1000 −
+            // 207 = 793 available.
+            repeated[0][6] = "New Charges +$170.00"; repeated[0][9] = "New Balance $207.00"; repeated[0][11] = "Available Credit $793.00";
+            repeated[1][11] = "Total New Charges $170.00";
             repeated[2].InsertRange(2, ["01/01/26 Same shop $10.00", "01/01/26 Same shop $10.00"]);
             var repeatedResult = reader.ParseLines(repeated, "repeated.pdf", new(), "test");
             Assert(!repeatedResult.HasParseErrors && repeatedResult.Draft.Count(t => t.Original == "Same shop") == 2 && repeatedResult.Draft.Select(t => t.SourceKey).Distinct().Count() == repeatedResult.Draft.Count, "Legitimate equal charges retain distinct stable identities");

@@ -433,8 +433,8 @@ public sealed class BudgetStore
 
     // SDS 6.4: undo an import as one transaction. Only this statement's
     // kept rows go; edits, manual rows, rules, accounts and people stay.
-    // The PDF is kept, so the statement is re-parsed into its draft,
-    // ready for a fresh preview and import.
+    // A kept PDF is re-parsed into the draft, ready for a fresh preview
+    // and import; a permanently deleted one leaves the draft empty.
     public int RemoveImport(string id, long revision)
     {
         lock (gate)
@@ -459,7 +459,7 @@ public sealed class BudgetStore
             // SDS 10.13: removing a source transaction breaks any refund path.
             foreach (var t in BudgetOperations.AllRows(state).Where(t => removed.Contains(t.RefundFor)))
             { t.RefundFor = ""; t.Reviewed = false; }
-            var reparsed = new StatementParser().Parse(File.ReadAllBytes(StatementPath(id)), st.FileName, state);
+            var reparsed = st.PdfDeleted ? new Statement() : new StatementParser().Parse(File.ReadAllBytes(StatementPath(id)), st.FileName, state);
             // SDS 10.13/10.18: re-flag overlaps on the re-parsed draft.
             ImportOverlap.FlagStatement(state, reparsed);
             st.Imported = false;

@@ -216,7 +216,7 @@ public partial class Home : ComponentBase
         string name = newCategory.Trim();
         // The length is checked after trimming, so a name of only spaces is rejected.
         if (name.Length == 0 || name.Length > 60) { Notify("Enter a category name of 1–60 characters.", true); return; }
-        Act(() => Store.Update(s =>
+        Act(() => { Store.Update(s =>
         {
             // The duplicate check ignores case and runs inside the update, so it compares against
             // the stored categories.
@@ -225,8 +225,9 @@ public partial class Home : ComponentBase
             // group, and "Spending" when there are no groups.
             s.Categories.Add(new Category { Name = name, Group = GroupOperations.Names(s).Contains("Spending") ? "Spending" : GroupOperations.Names(s).FirstOrDefault() ?? "Spending", Special = newSpecial, IncludeMonthly = newIncludeMonthly, TotalTarget = newSpecial ? newSpecialTotal : 0, Starts = DateOnly.FromDateTime(newSpecialStart), Ends = DateOnly.FromDateTime(newSpecialEnd) });
             PersistBudgetPlan(s);
-        }, state.Revision), "Category added.");
-        newCategory = ""; newSpecial = newIncludeMonthly = false; newSpecialTotal = default;
+        }, state.Revision);
+            // Cleared only once the category is stored, so a refused name stays in the form.
+            newCategory = ""; newSpecial = newIncludeMonthly = false; newSpecialTotal = default; }, "Category added.");
     }
     private async Task Restore(InputFileChangeEventArgs e)
     {
