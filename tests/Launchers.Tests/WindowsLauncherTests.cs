@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Launchers.Tests;
 
-// Needs the launcher built first (dotnet build 001_part/BudgetWindow.csproj, which also publishes the server into
+// Needs the launcher built first (dotnet build Launchers/BudgetWindow.csproj, which also publishes the server into
 // its app/ folder), plus mono, xvfb and xauth. Its smoke run uses 127.0.0.1:5193, not the Mac launcher's port.
 public class WindowsLauncherTests
 {
@@ -13,8 +13,8 @@ public class WindowsLauncherTests
         var testDir = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
         var configuration = Directory.GetParent(testDir)!.Name;
         var root = testDir;
-        while (!Directory.Exists(Path.Combine(root, "001_part"))) root = Path.GetDirectoryName(root)!;
-        return (Path.Combine(root, "001_part", "bin", configuration, framework), configuration);
+        while (!Directory.Exists(Path.Combine(root, "Launchers"))) root = Path.GetDirectoryName(root)!;
+        return (Path.Combine(root, "Launchers", "bin", configuration, framework), configuration);
     }
 
     [Fact]
@@ -22,7 +22,7 @@ public class WindowsLauncherTests
     {
         var (dir, configuration) = LauncherOutput("net48");
         var server = Path.Combine(dir, "app", "HouseholdBudget.exe");
-        Assert.True(File.Exists(Path.Combine(dir, "BudgetWindow.exe")) && File.Exists(server), $"build first: dotnet build 001_part/BudgetWindow.csproj -c {configuration}");
+        Assert.True(File.Exists(Path.Combine(dir, "BudgetWindow.exe")) && File.Exists(server), $"build first: dotnet build Launchers/BudgetWindow.csproj -c {configuration}");
         var result = Path.Combine(dir, "smoke-result.txt");
         File.Delete(result);
 
