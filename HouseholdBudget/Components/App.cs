@@ -10,7 +10,7 @@ public class App : ComponentBase
     /// <summary>
     /// Later sheets override earlier ones, so this order sets the cascade.
     /// </summary>
-    private static readonly string[] Stylesheets = ["app.css", "v2.css", "b03.css", "themes.css", "HouseholdBudget.styles.css"];
+    private static readonly string[] Stylesheets = ["app.css", "transactions.css", "budgets.css", "themes.css", "HouseholdBudget.styles.css"];
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

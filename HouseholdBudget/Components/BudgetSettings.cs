@@ -444,10 +444,10 @@ public class BudgetSettings : ComponentBase
     {
         s.CustomRetentionDays = retention;
         // Apply the shorter period immediately.
-        ReleaseOperations.Validate(s);
-        ReleaseOperations.PurgeExpired(s, DateTimeOffset.UtcNow);
+        DeletionOperations.Validate(s);
+        DeletionOperations.PurgeExpired(s, DateTimeOffset.UtcNow);
     }, "Retention saved.");
-    private async Task RestoreRow(string id) => await Update(s => ReleaseOperations.Restore(s, id), "Transaction restored. Any missing refund link needs review.");
+    private async Task RestoreRow(string id) => await Update(s => DeletionOperations.Restore(s, id), "Transaction restored. Any missing refund link needs review.");
 
     /// <summary>
     /// Passes the revision this page last read along with the change. A change that fails leaves

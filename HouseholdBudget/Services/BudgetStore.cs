@@ -10,11 +10,11 @@ namespace HouseholdBudget.Services;
 
 public sealed class BudgetStore
 {
-    // SDS 6.2: one writer per data directory.
+    // One writer per data directory.
     private static readonly ConcurrentDictionary<string, object> Gates =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly object gate;
-    // SDS 13: authorization is checked before every operation that touches
+    // Authorization is checked before every operation that touches
     // stored data. Null means this instance has no authentication to
     // enforce (tests).
     private readonly Action? authorize;
@@ -83,7 +83,7 @@ public sealed class BudgetStore
 
     public BudgetState Read()
     {
-        // SDS 6.2: every mutation goes Read -> Update under one gate, and
+        // Every mutation goes Read -> Update under one gate, and
         // reads take it too, so no window serves a state mid-write.
         EnsureAccess();
         lock (gate)
@@ -94,9 +94,9 @@ public sealed class BudgetStore
             // The retention step below only runs on version 3 state, so a read never writes back a
             // state that still awaits migration.
             var s = JsonSerializer.Deserialize<BudgetState>((string)command.ExecuteScalar()!)!;
-            // B0.3: retention runs on every read so expired statement PDFs
-            // go even while nobody is uploading.
-            if (s.Version == 3 && ReleaseOperations.PurgeExpired(s, DateTimeOffset.UtcNow) > 0)
+            // Retention runs on every read so expired deleted transactions
+            // go even while nobody is editing.
+            if (s.Version == 3 && DeletionOperations.PurgeExpired(s, DateTimeOffset.UtcNow) > 0)
             { s.Revision++; Write(s); }
             return s;
         }
@@ -137,7 +137,7 @@ public sealed class BudgetStore
 
     public static void Validate(BudgetState s)
     {
-        ReleaseOperations.Validate(s);
+        DeletionOperations.Validate(s);
         BudgetPeriods.Range(s.Schedule, DateOnly.FromDateTime(DateTime.Today));
         foreach (var c in s.Categories)
         {
@@ -215,7 +215,7 @@ public sealed class BudgetStore
         lock (gate)
         {
         var state = Read();
-        // SDS 2.6: the same PDF is never uploaded twice. A match by content
+        // The same PDF is never uploaded twice. A match by content
         // or file name is refused while the existing copy's PDF is kept.
         var hash = Convert.ToHexString(SHA256.HashData(bytes));
         // Statements whose PDF was removed or deleted are ignored, so the file can be uploaded
@@ -227,7 +227,7 @@ public sealed class BudgetStore
         if (existing is not null) throw new StatementUploadConflict(existing);
         var statement = new StatementParser().Parse(bytes, name, state);
         foreach (var t in statement.Draft) PeopleOperations.Apply(state, t);
-        // SDS 10.12: flag rows that overlap imported transactions.
+        // Flag rows that overlap imported transactions.
         ImportOverlap.FlagStatement(state, statement);
         // The PDF is written before the record is saved, so a saved statement does not point at a
         // missing file.
@@ -236,14 +236,14 @@ public sealed class BudgetStore
         Update(s =>
         {
             s.Statements.Add(statement);
-            // SDS 12.4/18: import can complete the own-transfer pairing.
+            // Import can complete the own-transfer pairing.
             Categorizer.MatchOwnTransfers(s);
         });
         return statement;
         }
     }
 
-    // SDS 11.3: replacing the PDF rebuilds the entire draft from the new
+    // Replacing the PDF rebuilds the entire draft from the new
     // file (keeping nothing row-specific like edits or refund links), as
     // if the statement were parsed fresh. Accounts, categories and rules
     // are untouched. The id is preserved so imported transactions keep
@@ -257,7 +257,7 @@ public sealed class BudgetStore
             throw new InvalidOperationException("Data changed. Cancel and upload again to review the latest statement.");
         var previous = state.Statements.Single(s => s.Id == id);
         var statement = new StatementParser().Parse(bytes, name, state);
-        // SDS 13.1 employs hash-based duplicate detection: a PDF already
+        // Hash-based duplicate detection: a PDF already
         // attached to another active statement cannot be swapped in,
         // or two statements could silently import the same transactions.
         if (state.Statements.Any(s => s.Id != id && !s.PdfRemoved && !s.PdfDeleted && s.Hash == statement.Hash))
@@ -343,7 +343,7 @@ public sealed class BudgetStore
         }
     }
 
-    // SDS 6.5: deliberate removal of the original digital statement PDF.
+    // Deliberate removal of the original digital statement PDF.
     public void DeleteStatementPdf(string id, long revision)
     {
         lock (gate)
@@ -364,7 +364,7 @@ public sealed class BudgetStore
         }
     }
 
-    // SDS 14.8: re-parse the kept PDF and copy its balances onto the
+    // Re-parse the kept PDF and copy its balances onto the
     // statement and onto the matching rows by source key.
     public void RefreshStatementBalances(string id)
     {
@@ -401,7 +401,7 @@ public sealed class BudgetStore
                 throw new InvalidOperationException("Review the extraction warnings and acknowledge them before importing.");
             foreach (var t in st.Draft.Where(a => !a.ExcludeFromImport))
             {
-                // SDS 12.6: skip rows whose source key is already imported
+                // Skip rows whose source key is already imported
                 // or whose deletion suppresses reimport.
                 if (!s.Transactions.Any(x => x.SourceKey == t.SourceKey) &&
                     !s.Deleted.Any(x => x.FromStatement && x.SuppressReimport && x.Row.SourceKey == t.SourceKey))
@@ -410,7 +410,7 @@ public sealed class BudgetStore
                     // row is not both live and in the deleted list.
                     s.Deleted.RemoveAll(x => x.FromStatement && !x.SuppressReimport &&
                         x.Row.StatementId == st.Id && x.Row.SourceKey == t.SourceKey);
-                    // SDS 13.4: re-apply people to every row before it is kept.
+                    // Re-apply people to every row before it is kept.
                     PeopleOperations.Apply(s, t);
                     // One row still unassigned aborts the whole import. Nothing is saved, because
                     // Update writes only after the action returns.
@@ -431,7 +431,7 @@ public sealed class BudgetStore
         return added;
     }
 
-    // SDS 6.4: undo an import as one transaction. Only this statement's
+    // Undo an import as one transaction. Only this statement's
     // kept rows go; edits, manual rows, rules, accounts and people stay.
     // A kept PDF is re-parsed into the draft, ready for a fresh preview
     // and import; a permanently deleted one leaves the draft empty.
@@ -446,7 +446,7 @@ public sealed class BudgetStore
         if (!st.Imported) throw new InvalidOperationException("This statement is not imported.");
             var removed = state.Transactions.Where(t => t.StatementId == id)
                 .Select(t => t.Id).ToHashSet();
-            // SDS 12.8: keep a recoverable copy of each removed row; it does
+            // Keep a recoverable copy of each removed row; it does
             // not suppress a later reimport.
             foreach (var row in state.Transactions.Where(t => removed.Contains(t.Id)).ToList())
                 state.Deleted.Add(new DeletedTransaction {
@@ -456,11 +456,11 @@ public sealed class BudgetStore
             // After the rows go, any refund row or draft row linked to a removed row loses its
             // link and is marked unreviewed.
             state.Transactions.RemoveAll(t => removed.Contains(t.Id));
-            // SDS 10.13: removing a source transaction breaks any refund path.
+            // Removing a source transaction breaks any refund path.
             foreach (var t in BudgetOperations.AllRows(state).Where(t => removed.Contains(t.RefundFor)))
             { t.RefundFor = ""; t.Reviewed = false; }
             var reparsed = st.PdfDeleted ? new Statement() : new StatementParser().Parse(File.ReadAllBytes(StatementPath(id)), st.FileName, state);
-            // SDS 10.13/10.18: re-flag overlaps on the re-parsed draft.
+            // Re-flag overlaps on the re-parsed draft.
             ImportOverlap.FlagStatement(state, reparsed);
             st.Imported = false;
             st.Draft = reparsed.Draft;

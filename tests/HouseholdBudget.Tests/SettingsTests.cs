@@ -32,7 +32,7 @@ public class SettingsTests : BunitContext
         {
             s.Categories.Add(new Category { Name = "Dining", Group = "Fun" });
             s.MerchantRules.Add(new MerchantRule { Key = "BOOK NOOK", Name = "Books", OriginalName = "BOOK NOOK", Category = "Uncategorized" });
-            ReleaseOperations.Delete(s, [s.Transactions.Single(t => t.Merchant == "Corner cafe").Id]);
+            DeletionOperations.Delete(s, [s.Transactions.Single(t => t.Merchant == "Corner cafe").Id]);
         });
         var home = RenderHome(this, store);
         var section = (string name) => home.FindAll(".settings-nav button").Single(b => b.TextContent == name).Click();
@@ -143,11 +143,11 @@ public class SettingsTests : BunitContext
         var purchase = store.Read().Transactions.Single();
         store.Update(s => BudgetOperations.SaveEdit(s, new Transaction { Merchant = "Shoes return", Amount = 30, Date = new(2026, 9, 9), Kind = TransactionKind.Refund, RefundFor = purchase.Id, Account = "Manual" }, true, [], false));
         var refund = store.Read().Transactions.Single(t => t.Kind == TransactionKind.Refund);
-        store.Update(s => ReleaseOperations.Delete(s, [purchase.Id, refund.Id]));
-        store.Update(s => ReleaseOperations.Restore(s, refund.Id));
+        store.Update(s => DeletionOperations.Delete(s, [purchase.Id, refund.Id]));
+        store.Update(s => DeletionOperations.Restore(s, refund.Id));
         var restored = store.Read().Transactions.Single();
         Assert.True(restored is { RefundFor: "", Reviewed: false, Kind: TransactionKind.Refund });
-        store.Update(s => ReleaseOperations.Restore(s, purchase.Id));
+        store.Update(s => DeletionOperations.Restore(s, purchase.Id));
         Assert.Equal(80, BudgetMath.Spent(store.Read(), "2026-09"));
     }
 

@@ -126,7 +126,7 @@ public class StatementTests : BunitContext
         Assert.All(again.Draft, t => Assert.True(t.Duplicate));
         Assert.Equal(0, store.Import(again.Id, acceptWarnings: true));
         // A row deleted by hand stays out through Remove import and the next import.
-        store.Update(s => ReleaseOperations.Delete(s, [s.Transactions[0].Id]));
+        store.Update(s => DeletionOperations.Delete(s, [s.Transactions[0].Id]));
         store.RemoveImport(first.Id, store.Read().Revision);
         Assert.Equal(4, store.Import(first.Id));
         // Once its PDF is deleted for good, the import can still be removed.

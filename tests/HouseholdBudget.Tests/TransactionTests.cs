@@ -133,7 +133,7 @@ public class TransactionTests : BunitContext
         var refused = Assert.Throws<InvalidOperationException>(() => store.Update(s => BudgetOperations.SaveEdit(s, manual, false, [], false)));
         Assert.StartsWith("Combined refunds exceed", refused.Message);
         // Deleting the purchase sends its refund back to review.
-        store.Update(s => ReleaseOperations.Delete(s, [purchase.Id]));
+        store.Update(s => DeletionOperations.Delete(s, [purchase.Id]));
         var left = store.Read().Transactions.Single(t => t.Id == refund.Id);
         Assert.True(left.RefundFor == "" && !left.Reviewed);
     }

@@ -393,7 +393,7 @@ public partial class Home : ComponentBase
         {
             // Counted before the selection is cleared for the message below.
             var count = selectedTransactions.Count;
-            Store.Update(s => { if (selectionAction == "delete") ReleaseOperations.Delete(s, selectedTransactions); else SelectionOperations.Categorize(s, selectedTransactions, bulkCategory); }, state.Revision);
+            Store.Update(s => { if (selectionAction == "delete") DeletionOperations.Delete(s, selectedTransactions); else SelectionOperations.Categorize(s, selectedTransactions, bulkCategory); }, state.Revision);
             // Reached only when Update succeeds; on failure the selection stays and the error
             // shows in the review.
             selectedTransactions.Clear(); selectionReview = selectionMode = false;

@@ -1,6 +1,6 @@
 using HouseholdBudget.Domain;
 namespace HouseholdBudget.Services;
-public static class ReleaseOperations
+public static class DeletionOperations
 {
  /// <summary>
  /// Retention is at least one day even if the setting is zero or negative. Statement-sourced

@@ -3,7 +3,7 @@ using HouseholdBudget.Domain;
 
 namespace HouseholdBudget.Services;
 
-public static class B03Tests
+public static class SpecialBudgetAndDeletionTests
 {
     /// <summary>
     /// The first failed check throws, so later checks don't run.
@@ -38,31 +38,31 @@ public static class B03Tests
         var custom=state.Transactions[0];
         // The row has no StatementId, and being dated 16 days back puts its deletion past the
         // retention period.
-        ReleaseOperations.Delete(state,[custom.Id]);state.Deleted[0].DeletedAt=DateTimeOffset.UtcNow.AddDays(-16);
-        Check(ReleaseOperations.PurgeExpired(state,DateTimeOffset.UtcNow)==1,"custom deletion expires after retention period");
+        DeletionOperations.Delete(state,[custom.Id]);state.Deleted[0].DeletedAt=DateTimeOffset.UtcNow.AddDays(-16);
+        Check(DeletionOperations.PurgeExpired(state,DateTimeOffset.UtcNow)==1,"custom deletion expires after retention period");
         var bank=new Transaction{Date=new(2026,8,1),Amount=20m,Category="Food",Merchant="Bank purchase",StatementId=Guid.NewGuid().ToString("N"),SourceKey="bank"};
         state.Transactions.Add(bank);
         // The earlier purge emptied Deleted, so index 0 is the bank row again.
-        ReleaseOperations.Delete(state,[bank.Id]);state.Deleted[0].DeletedAt=DateTimeOffset.UtcNow.AddYears(-1);
-        Check(ReleaseOperations.PurgeExpired(state,DateTimeOffset.UtcNow)==0,"statement deletion never expires");
-        ReleaseOperations.Restore(state,bank.Id);
+        DeletionOperations.Delete(state,[bank.Id]);state.Deleted[0].DeletedAt=DateTimeOffset.UtcNow.AddYears(-1);
+        Check(DeletionOperations.PurgeExpired(state,DateTimeOffset.UtcNow)==0,"statement deletion never expires");
+        DeletionOperations.Restore(state,bank.Id);
         Check(state.Transactions.Any(x=>x.Id==bank.Id),"deleted statement can be restored");
         var refund=new Transaction{Date=new(2026,8,4),Amount=3m,Category="Food",Kind=TransactionKind.Refund,RefundFor=bank.Id};
         // The purchase is deleted after its refund, so the refund is restored with no purchase to
         // point to.
-        state.Transactions.Add(refund);ReleaseOperations.Delete(state,[refund.Id]);ReleaseOperations.Delete(state,[bank.Id]);
-        ReleaseOperations.Restore(state,refund.Id);
+        state.Transactions.Add(refund);DeletionOperations.Delete(state,[refund.Id]);DeletionOperations.Delete(state,[bank.Id]);
+        DeletionOperations.Restore(state,refund.Id);
         Check(state.Transactions.Single(x=>x.Id==refund.Id).RefundFor=="","refund restored without missing purchase returns to review");
         var key=Path.Combine(root,"tmp",$"b03-tests-{Guid.NewGuid():N}"); var store=new BudgetStore(root,key);
         // Needs at least one PDF in Statements, since First throws on an empty folder.
         var pdf=Directory.GetFiles(Path.Combine(root,"Statements"),"*.pdf").First();
         var statement=store.AddStatement(File.ReadAllBytes(pdf),Path.GetFileName(pdf)); var original=store.Import(statement.Id);
-        var row=store.Read().Transactions.First(); store.Update(x=>ReleaseOperations.Delete(x,[row.Id]));
+        var row=store.Read().Transactions.First(); store.Update(x=>DeletionOperations.Delete(x,[row.Id]));
         store.RemoveImport(statement.Id,store.Read().Revision);
         // Re-importing the same statement yields one fewer row because the single deletion
         // survives removing the import.
         Check(store.Import(statement.Id)==original-1,"individual deletion stays suppressed through remove-import and reimport");
-        store.Update(x=>ReleaseOperations.Restore(x,row.Id));
+        store.Update(x=>DeletionOperations.Restore(x,row.Id));
         Check(store.Read().Transactions.Count==original,"restore adds exactly one deleted bank row");
         var backup=store.Backup();store.Restore(backup);Check(store.Read().Version==3,"b0.3 backup round trip");
     }

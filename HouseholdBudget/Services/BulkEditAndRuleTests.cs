@@ -1,6 +1,6 @@
 using HouseholdBudget.Domain;
 namespace HouseholdBudget.Services;
-public static class V2Tests
+public static class BulkEditAndRuleTests
 {
  static void Check(bool ok,string label){if(!ok)throw new Exception("FAILED V2: "+label);Console.WriteLine("PASS V2 "+label);}
  /// <summary>
