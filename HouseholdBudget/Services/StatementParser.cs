@@ -44,11 +44,11 @@ public sealed class StatementParser
                 RegexOptions.IgnoreCase)[0].Trim() : "";
         // Longest name first, so a member whose name extends another's wins. A name must match the
         // whole line or be followed by a space.
-        var unique = state.Members.Where(m => !m.Archived && (
+        var matchingMembers = state.Members.Where(m => !m.Archived && (
             nameLine.Equals(m.Name, StringComparison.OrdinalIgnoreCase)
             || nameLine.StartsWith(m.Name + " ", StringComparison.OrdinalIgnoreCase)))
             .OrderByDescending(m => m.Name.Length).ToList();
-        var owner = unique.Count > 0 ? unique[0].Name : "Unassigned";
+        var owner = matchingMembers.Count > 0 ? matchingMembers[0].Name : "Unassigned";
         var result = new Statement
         {
             Bank = "AMEX",
@@ -343,13 +343,12 @@ public sealed class StatementParser
         // Every USAA statement is read as a card. MACU is read as a card only when the card-number
         // label appears.
         var card = bank == "USAA" || all.Contains("Credit Card Number:");
-        var first = string.Join('\n', pages[0]);
         // These fixed name patterns are only a fallback. Exactly one active member whose name
         // starts a first-page line overrides them; several matches leave the fallback in place.
-        var owner = Regex.IsMatch(first, @"(?m)^Harriet\s", RegexOptions.IgnoreCase) ? "Hattie"
-            : Regex.IsMatch(first, @"(?m)^Oliver\s", RegexOptions.IgnoreCase) ? "Oliver" : "Unassigned";
+        var owner = Regex.IsMatch(firstText, @"(?m)^Harriet\s", RegexOptions.IgnoreCase) ? "Hattie"
+            : Regex.IsMatch(firstText, @"(?m)^Oliver\s", RegexOptions.IgnoreCase) ? "Oliver" : "Unassigned";
         var matchingMembers = state.Members.Where(m => !m.Archived
-            && Regex.IsMatch(first, "(?im)^" + Regex.Escape(m.Name) + @"\b")).ToList();
+            && Regex.IsMatch(firstText, "(?im)^" + Regex.Escape(m.Name) + @"\b")).ToList();
         if (matchingMembers.Count == 1) owner = matchingMembers[0].Name;
         // The period ends at the second date of the range. A closing-date label is the fallback;
         // without either, the year cannot be known.
@@ -365,21 +364,21 @@ public sealed class StatementParser
         var result = new Statement { FileName = Path.GetFileName(fileName), Bank = bank,
             Owner = owner, Pages = pages.Count, Period = end.ToString("MMMM yyyy"), Hash = hash };
         if (owner == "Unassigned") result.Warnings.Add("Primary owner could not be read. Choose a buyer for these transactions.");
-        var member = Regex.Match(first, @"(?i)(?:Member Number(?:-Loan ID)?|ACCOUNT\s*NUMBER):\s*X+(\d+)").Groups[1].Value;
+        var memberNumber = Regex.Match(firstText, @"(?i)(?:Member Number(?:-Loan ID)?|ACCOUNT\s*NUMBER):\s*X+(\d+)").Groups[1].Value;
         var lastFour = Regex.Match(all, bank == "USAA" ? @"Account Number\s+\d{4}\s+XXXX\s+XXXX\s+(\d{4})"
             : @"Credit Card Number:\s*XXXX-XXXX-XXXX-(\d{4})").Groups[1].Value;
         // Deposit accounts are named from each header below. Until a header appears, account stays
         // empty.
         var account = card ? bank + " Visa · " + lastFour : "";
-        var share = false;
-        var deposits = false;
+        var loan = false;
+        var summaryTable = false;
         // Track each account's closing balance, and each transaction amount, so
         // every imported statement can prove its own receipts and spending.
         var statementBalance = new Dictionary<string, (decimal Start, decimal? End)>();
         var moved = new Dictionary<string, decimal>();
-        var opening = new Dictionary<string, decimal>();
-        var openingDate = new Dictionary<string, DateOnly>();
-        var reconcilableAccount = new HashSet<string>();
+        var runningBalance = new Dictionary<string, decimal>();
+        var runningBalanceDate = new Dictionary<string, DateOnly>();
+        var unverifiedRowIds = new HashSet<string>();
         var ordinals = new Dictionary<string, int>();
 
         for (var pageIndex = 0; pageIndex < pages.Count; pageIndex++)
@@ -393,9 +392,9 @@ public sealed class StatementParser
                     var header = Regex.Match(raw, @"^(.+?)\s+(?:-\s*)?ID\s*(\d{2})(?:\s+(?:will mature on \S+\s+)?(Beginning Balance|Continued from)|\s*$)");
                     if (header.Success)
                     {
-                        share = Regex.IsMatch(header.Groups[1].Value, "LOAN|VOLKSWAGEN|VISA|CREDIT", RegexOptions.IgnoreCase);
-                        account = $"MACU · {member} · {(share ? "loan" : "share")} {header.Groups[2].Value}";
-                        if (raw.Contains("Beginning Balance") && !share)
+                        loan = Regex.IsMatch(header.Groups[1].Value, "LOAN|VOLKSWAGEN|VISA|CREDIT", RegexOptions.IgnoreCase);
+                        account = $"MACU · {memberNumber} · {(loan ? "loan" : "share")} {header.Groups[2].Value}";
+                        if (raw.Contains("Beginning Balance") && !loan)
                         {
                             // 17 is the length of "Beginning Balance". The first money value after
                             // that label is the starting balance.
@@ -403,7 +402,7 @@ public sealed class StatementParser
                             if (beginning.Success)
                             {
                                 statementBalance[account] = (SignedBalance(beginning.Value), null);
-                                opening[account] = SignedBalance(beginning.Value);
+                                runningBalance[account] = SignedBalance(beginning.Value);
                             }
                         }
                         carry = null;
@@ -416,16 +415,16 @@ public sealed class StatementParser
                         if (ending.Success) statementBalance[account] = (os.Start, SignedBalance(ending.Value));
                     }
                     if (Regex.IsMatch(raw, @"^(2018 VOLKSWAGEN|.*LOAN.* ID\s*\d{2})", RegexOptions.IgnoreCase))
-                        share = true;
+                        loan = true;
                 }
                 if (!card)
                 {
                     // Summary tables are skipped until the itemized "Date Transaction Description"
                     // header turns rows back on.
                     if (Regex.IsMatch(raw, @"^(Deposits and Other Credits|Withdrawals and Other Charges|Date\s+Amount)", RegexOptions.IgnoreCase))
-                        deposits = true;
-                    if (Regex.IsMatch(raw, @"^Date\s+Transaction Description", RegexOptions.IgnoreCase)) deposits = false;
-                    if (deposits) continue;
+                        summaryTable = true;
+                    if (Regex.IsMatch(raw, @"^Date\s+Transaction Description", RegexOptions.IgnoreCase)) summaryTable = false;
+                    if (summaryTable) continue;
                 }
                 // A date followed by a long run of digits continues the previous row's
                 // description. The date and digits are stripped first.
@@ -443,7 +442,7 @@ public sealed class StatementParser
                     continue;
                 }
                 // Rows under loan headers, and rows before any account is known, are skipped.
-                if (share || account.Length == 0) continue;
+                if (loan || account.Length == 0) continue;
                 var text = match.Groups[2].Value;
                 // A Previous Balance row restarts the running balance and clears the last row
                 // date, so the chronology check starts over.
@@ -454,8 +453,8 @@ public sealed class StatementParser
                     {
                         var start = SignedBalance(balances[^1].Value);
                         statementBalance[account] = (start, null);
-                        opening[account] = start;
-                        openingDate.Remove(account);
+                        runningBalance[account] = start;
+                        runningBalanceDate.Remove(account);
                     }
                     continue;
                 }
@@ -481,7 +480,7 @@ public sealed class StatementParser
                 {
                     result.Warnings.Add($"Page {pageIndex + 1}: a dated row could not be read. Check the original PDF.");
                     result.HasParseErrors = true;
-                    opening.Remove(account);
+                    runningBalance.Remove(account);
                     continue;
                 }
                 // On deposit accounts the last amount is the running balance, so the transaction
@@ -520,9 +519,9 @@ public sealed class StatementParser
                     // Only compare with the previous balance when this row is
                     // not dated earlier than the last one on the account;
                     // otherwise the printed sign is kept and the row flagged.
-                    var chronological = !openingDate.TryGetValue(account, out var latest)
+                    var chronological = !runningBalanceDate.TryGetValue(account, out var latest)
                         || rowDate >= latest;
-                    if (chronological && opening.TryGetValue(account, out var previous))
+                    if (chronological && runningBalance.TryGetValue(account, out var previous))
                     {
                         // A true result is taken as money in and false as money out. Null means
                         // neither direction fits.
@@ -560,8 +559,8 @@ public sealed class StatementParser
                     }
                     // The balance moves on even when the row was flagged, so one unproven
                     // direction does not spread to the rows after it.
-                    opening[account] = balanceAfter;
-                    openingDate[account] = rowDate;
+                    runningBalance[account] = balanceAfter;
+                    runningBalanceDate[account] = rowDate;
                 }
                 if (!card) moved[account] = moved.GetValueOrDefault(account) + (moneyOut ? -value : value);
                 var kind = moneyOut ? TransactionKind.Expense : TransactionKind.Income;
@@ -581,15 +580,15 @@ public sealed class StatementParser
                 transaction.Notes = basis;
                 // The set holds the ids of flagged rows, which are taken out of the reviewed queue
                 // below.
-                if (warned) reconcilableAccount.Add(transaction.Id);
-                if (!card) transaction.BalanceAfter = opening.GetValueOrDefault(account);
+                if (warned) unverifiedRowIds.Add(transaction.Id);
+                if (!card) transaction.BalanceAfter = runningBalance.GetValueOrDefault(account);
                 result.Draft.Add(transaction);
             }
         }
-        foreach (var statement in statementBalance.Where(e => e.Value.End.HasValue))
+        foreach (var accountBalance in statementBalance.Where(e => e.Value.End.HasValue))
             result.Balances.Add(new AccountBalance {
-                AccountKey = "statement:" + statement.Key, AccountName = statement.Key, Date = end,
-                Current = statement.Value.End, Source = "Statement closing balance", StatementId = result.Id
+                AccountKey = "statement:" + accountBalance.Key, AccountName = accountBalance.Key, Date = end,
+                Current = accountBalance.Value.End, Source = "Statement closing balance", StatementId = result.Id
             });
         if (card)
         {
@@ -615,7 +614,7 @@ public sealed class StatementParser
             // A row whose direction could not be proven keeps the printed one,
             // but is pulled out of the reviewed queue so a person checks it
             // against the statement instead of counting it as confirmed.
-            if (reconcilableAccount.Contains(transaction.Id))
+            if (unverifiedRowIds.Contains(transaction.Id))
             {
                 transaction.Reviewed = false;
                 transaction.Suggestion = "Review money in/out — balance not verified";
@@ -641,8 +640,8 @@ public sealed class StatementParser
             // Each account's movement must equal its signed rows. For example, a start of 500.00
             // and an end of 420.00 expect -80.00, such as a 100.00 deposit and 180.00 of
             // withdrawals.
-            foreach (var statement in statementBalance.Where(e => e.Value.End.HasValue))
-                Check(result, statement.Key, statement.Value.End!.Value - statement.Value.Start, moved.GetValueOrDefault(statement.Key));
+            foreach (var accountBalance in statementBalance.Where(e => e.Value.End.HasValue))
+                Check(result, accountBalance.Key, accountBalance.Value.End!.Value - accountBalance.Value.Start, moved.GetValueOrDefault(accountBalance.Key));
             if (statementBalance.Count == 0)
             {
                 result.Warnings.Add("Account balance summaries were not found. Check the original PDF.");
