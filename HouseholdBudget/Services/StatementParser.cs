@@ -69,7 +69,7 @@ public sealed class StatementParser
             // AMEX may lead the old balance with a positive sign. It stays a
             // positive credit; do not negate it as if it were a debt balance.
             return match.Success
-                ? StatementParser.SignedBalance(match.Groups[1].Value.Replace("+", "")) : null;
+                ? SignedBalance(match.Groups[1].Value.Replace("+", "")) : null;
         }
         var beginning = Summary("Previous Balance");
         var closing = Summary("New Balance");
@@ -102,10 +102,10 @@ public sealed class StatementParser
             if (dollars.Count == 0 || rest[(dollars[^1].Index + dollars[^1]
                 .Length)..].Trim().Length > 0) return false;
             var amount = dollars[^1];
-            var magnitude = StatementParser.Amount(amount.Value);
+            var magnitude = Amount(amount.Value);
             // A negative signed amount is money in, because a payment or credit lowers what is
             // owed.
-            var moneyIn = StatementParser.SignedBalance(amount.Value.Replace("+", "")) < 0;
+            var moneyIn = SignedBalance(amount.Value.Replace("+", "")) < 0;
             var body = rest[..amount.Index].Trim();
             var notes = "AMEX card transaction: a charge increases the balance owed; a payment or credit reduces it.";
             // A bare number with no dollar sign just before the billed amount is the
@@ -125,7 +125,7 @@ public sealed class StatementParser
                 Add($"Page {page}: a payment/credit has an unexpected positive sign. Verify money in/out.");
             // The total is added before the zero check. Rows outside a named section never get
             // here, because the loop skips them.
-            totals[section] = totals.GetValueOrDefault(section) + StatementParser.SignedBalance(amount.Value.Replace("+", ""));
+            totals[section] = totals.GetValueOrDefault(section) + SignedBalance(amount.Value.Replace("+", ""));
             if (magnitude == 0) return true;
             var kind = section == "payments" ? TransactionKind.CardPayment
                 : moneyIn ? TransactionKind.Refund : TransactionKind.Expense;
@@ -133,7 +133,7 @@ public sealed class StatementParser
                 kind = TransactionKind.Transfer;
             var row = new Transaction
             {
-                Date = date, Posted = match.Groups[2].Success ? date : (DateOnly?)null,
+                Date = date, Posted = match.Groups[2].Success ? date : null,
                 MoneyIn = moneyIn, Amount = magnitude, Original = body, Buyer = owner,
                 Kind = kind, Account = account, StatementId = result.Id, Page = page,
                 Notes = notes + (match.Groups[2].Success
@@ -219,7 +219,7 @@ public sealed class StatementParser
                     // instead of being joined onto it.
                     if (Regex.IsMatch(line, @"^(Continued|Closing Date|Account Ending|Card Ending|Total|Amount|Foreign|Spend Amount)\b", RegexOptions.IgnoreCase))
                     {
-                        if (pending != null) Add($"Page {pendingPage}: a dated AMEX row could not be read. Check the original PDF.");
+                        Add($"Page {pendingPage}: a dated AMEX row could not be read. Check the original PDF.");
                         pending = null;
                     }
                     else
@@ -236,7 +236,7 @@ public sealed class StatementParser
         if (pending != null) Add($"Page {pendingPage}: a dated AMEX row could not be read. Check the original PDF.");
         void Reconcile(string label, decimal? expected, decimal actual)
         {
-            if (expected.HasValue) StatementParser.Check(result, label, expected.Value, actual);
+            if (expected.HasValue) Check(result, label, expected.Value, actual);
             else Add(label + ": summary not found. Compare the imported rows with the original PDF.");
         }
         Reconcile("AMEX new charges", Summary("New Charges"),
