@@ -2,6 +2,7 @@ using System.Globalization;
 using HouseholdBudget.Domain;
 using HouseholdBudget.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 namespace HouseholdBudget.Components
 {
@@ -10,100 +11,100 @@ namespace HouseholdBudget.Components
     /// income basis, member and budget group. A readout and a clickable legend show the selected
     /// slice.
     /// </summary>
-    public class SpendingPieChart : Microsoft.AspNetCore.Components.ComponentBase
+    public class SpendingPieChart : ComponentBase
     {
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "section");
-            __builder.AddAttribute(1, "class", "panel spending-pie-panel");
-            __builder.OpenElement(2, "div");
-            __builder.AddAttribute(3, "class", "section-heading");
-            __builder.OpenElement(4, "div");
-            __builder.AddMarkupContent(5, "<p class=\"eyebrow\">YOUR INCOME, IN PERSPECTIVE</p>");
-            __builder.AddMarkupContent(6, "<h2>Spending by budget</h2>");
-            __builder.OpenElement(7, "p");
-            __builder.AddAttribute(8, "class", "fine");
-            __builder.AddContent(9, Month.ToString("MMMM yyyy"));
-            __builder.AddMarkupContent(10, " · net spending after refunds");
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(11, "\n    ");
-            __builder.OpenElement(12, "div");
-            __builder.AddAttribute(13, "class", "pie-filters");
-            __builder.OpenElement(14, "label");
-            __builder.AddContent(15, "Income basis");
-            __builder.OpenElement(16, "select");
-            __builder.AddAttribute(17, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(basis));
-            __builder.AddAttribute(18, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(__value =>
+            builder.OpenElement(0, "section");
+            builder.AddAttribute(1, "class", "panel spending-pie-panel");
+            builder.OpenElement(2, "div");
+            builder.AddAttribute(3, "class", "section-heading");
+            builder.OpenElement(4, "div");
+            builder.AddMarkupContent(5, "<p class=\"eyebrow\">YOUR INCOME, IN PERSPECTIVE</p>");
+            builder.AddMarkupContent(6, "<h2>Spending by budget</h2>");
+            builder.OpenElement(7, "p");
+            builder.AddAttribute(8, "class", "fine");
+            builder.AddContent(9, Month.ToString("MMMM yyyy"));
+            builder.AddMarkupContent(10, " · net spending after refunds");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(11, "\n    ");
+            builder.OpenElement(12, "div");
+            builder.AddAttribute(13, "class", "pie-filters");
+            builder.OpenElement(14, "label");
+            builder.AddContent(15, "Income basis");
+            builder.OpenElement(16, "select");
+            builder.AddAttribute(17, "value", BindConverter.FormatValue(basis));
+            builder.AddAttribute(18, "onchange", EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(value =>
             {
                 // Changing any filter clears the selected slice, because its name may not exist,
                 // or may mean a different amount, under the new filter.
-                basis = __value;
+                basis = value;
                 return Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.InvokeAsynchronousDelegate(Clear);
             }, basis), basis));
-            __builder.SetUpdatesAttributeName("value");
-            __builder.OpenElement(19, "option");
-            __builder.AddAttribute(20, "value", "actual");
-            __builder.AddMarkupContent(21, "Received · month to date");
-            __builder.CloseElement();
-            __builder.OpenElement(22, "option");
-            __builder.AddAttribute(23, "value", "expected");
-            __builder.AddMarkupContent(24, "Expected · projection");
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(25, "\n        ");
-            __builder.OpenElement(26, "label");
-            __builder.AddContent(27, "Member");
-            __builder.OpenElement(28, "select");
-            __builder.AddAttribute(29, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(member));
-            __builder.AddAttribute(30, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(__value =>
+            builder.SetUpdatesAttributeName("value");
+            builder.OpenElement(19, "option");
+            builder.AddAttribute(20, "value", "actual");
+            builder.AddMarkupContent(21, "Received · month to date");
+            builder.CloseElement();
+            builder.OpenElement(22, "option");
+            builder.AddAttribute(23, "value", "expected");
+            builder.AddMarkupContent(24, "Expected · projection");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(25, "\n        ");
+            builder.OpenElement(26, "label");
+            builder.AddContent(27, "Member");
+            builder.OpenElement(28, "select");
+            builder.AddAttribute(29, "value", BindConverter.FormatValue(member));
+            builder.AddAttribute(30, "onchange", EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(value =>
             {
-                member = __value;
+                member = value;
                 return Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.InvokeAsynchronousDelegate(Clear);
             }, member), member));
-            __builder.SetUpdatesAttributeName("value");
-            __builder.OpenElement(31, "option");
-            __builder.AddAttribute(32, "value");
-            __builder.AddContent(33, "All members");
-            __builder.CloseElement();
+            builder.SetUpdatesAttributeName("value");
+            builder.OpenElement(31, "option");
+            builder.AddAttribute(32, "value");
+            builder.AddContent(33, "All members");
+            builder.CloseElement();
             foreach (string name in PeopleOperations.ReportingNames(State))
             {
                 // The option has no value attribute, so the browser submits its text. The bound
                 // member value is therefore the reporting name itself.
-                __builder.OpenElement(34, "option");
-                __builder.AddContent(35, name);
-                __builder.CloseElement();
+                builder.OpenElement(34, "option");
+                builder.AddContent(35, name);
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(36, "\n        ");
-            __builder.OpenElement(37, "label");
-            __builder.AddContent(38, "Budget group");
-            __builder.OpenElement(39, "select");
-            __builder.AddAttribute(40, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(group));
-            __builder.AddAttribute(41, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(__value =>
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(36, "\n        ");
+            builder.OpenElement(37, "label");
+            builder.AddContent(38, "Budget group");
+            builder.OpenElement(39, "select");
+            builder.AddAttribute(40, "value", BindConverter.FormatValue(group));
+            builder.AddAttribute(41, "onchange", EventCallback.Factory.CreateBinder(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter<string>(value =>
             {
-                group = __value;
+                group = value;
                 return Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.InvokeAsynchronousDelegate(Clear);
             }, group), group));
-            __builder.SetUpdatesAttributeName("value");
-            __builder.OpenElement(42, "option");
-            __builder.AddAttribute(43, "value");
-            __builder.AddContent(44, "All groups");
-            __builder.CloseElement();
+            builder.SetUpdatesAttributeName("value");
+            builder.OpenElement(42, "option");
+            builder.AddAttribute(43, "value");
+            builder.AddContent(44, "All groups");
+            builder.CloseElement();
             foreach (string name in GroupOperations.Names(State))
             {
-                __builder.OpenElement(45, "option");
-                __builder.AddContent(46, name);
-                __builder.CloseElement();
+                builder.OpenElement(45, "option");
+                builder.AddContent(46, name);
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(47, "\n    ");
-            __builder.AddMarkupContent(48, "<p class=\"fine\">Filters select spending. Income is the shared total for all members. Expected income uses your saved monthly plan; spending always uses recorded transactions.</p>");
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(47, "\n    ");
+            builder.AddMarkupContent(48, "<p class=\"fine\">Filters select spending. Income is the shared total for all members. Expected income uses your saved monthly plan; spending always uses recorded transactions.</p>");
             // Data rebuilds the pie on every access, so it is read once here and the same result
             // drives the wedges, totals, readout and legend in this render.
             var data = Data;
@@ -115,20 +116,20 @@ namespace HouseholdBudget.Components
                 slices.Add(new SpendingSlice(RemainingLabel, "#E1E6DF", data.Remaining));
             }
             decimal running = 0;
-            __builder.OpenElement(49, "div");
-            __builder.AddAttribute(50, "class", "pie-layout");
-            __builder.OpenElement(51, "div");
-            __builder.OpenElement(52, "svg");
-            __builder.AddAttribute(53, "class", "spending-pie");
-            __builder.AddAttribute(54, "viewBox", "0 0 320 320");
-            __builder.AddAttribute(55, "role", "group");
-            __builder.AddAttribute(56, "aria-label", "Spending by budget pie chart");
+            builder.OpenElement(49, "div");
+            builder.AddAttribute(50, "class", "pie-layout");
+            builder.OpenElement(51, "div");
+            builder.OpenElement(52, "svg");
+            builder.AddAttribute(53, "class", "spending-pie");
+            builder.AddAttribute(54, "viewBox", "0 0 320 320");
+            builder.AddAttribute(55, "role", "group");
+            builder.AddAttribute(56, "aria-label", "Spending by budget pie chart");
             // With a zero scale there is nothing to size wedges against, so a plain grey disc and
             // a message are drawn instead.
             if (data.Scale == 0)
             {
-                __builder.AddMarkupContent(57, "<circle cx=\"160\" cy=\"160\" r=\"126\" fill=\"#E1E6DF\"></circle>");
-                __builder.AddMarkupContent(58, "<g><text x=\"160\" y=\"160\" text-anchor=\"middle\">No spending or income</text></g>");
+                builder.AddMarkupContent(57, "<circle cx=\"160\" cy=\"160\" r=\"126\" fill=\"#E1E6DF\"></circle>");
+                builder.AddMarkupContent(58, "<g><text x=\"160\" y=\"160\" text-anchor=\"middle\">No spending or income</text></g>");
             }
             foreach (var slice in slices)
             {
@@ -137,156 +138,156 @@ namespace HouseholdBudget.Components
                 decimal start = running;
                 decimal share = slice.Amount / data.Scale;
                 running += share;
-                __builder.OpenElement(59, "path");
-                __builder.AddAttribute(60, "d", Wedge(start, share));
-                __builder.AddAttribute(61, "fill", slice.Color);
-                __builder.AddAttribute(62, "stroke", "white");
-                __builder.AddAttribute(63, "stroke-width", "2");
-                __builder.AddAttribute(64, "tabindex", "0");
-                __builder.AddAttribute(65, "role", "button");
-                __builder.AddAttribute(66, "aria-label", Describe(slice, data.Scale));
-                __builder.AddAttribute(67, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => selected = slice.Name));
-                __builder.AddAttribute(68, "onfocus", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.FocusEventArgs>(this, () => selected = slice.Name));
-                __builder.AddAttribute(69, "onmouseenter", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => selected = slice.Name));
-                __builder.AddAttribute(70, "onkeydown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.KeyboardEventArgs>(this, e => SelectKey(e, slice.Name)));
-                __builder.OpenElement(71, "title");
-                __builder.AddContent(72, Describe(slice, data.Scale));
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(59, "path");
+                builder.AddAttribute(60, "d", Wedge(start, share));
+                builder.AddAttribute(61, "fill", slice.Color);
+                builder.AddAttribute(62, "stroke", "white");
+                builder.AddAttribute(63, "stroke-width", "2");
+                builder.AddAttribute(64, "tabindex", "0");
+                builder.AddAttribute(65, "role", "button");
+                builder.AddAttribute(66, "aria-label", Describe(slice, data.Scale));
+                builder.AddAttribute(67, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => selected = slice.Name));
+                builder.AddAttribute(68, "onfocus", EventCallback.Factory.Create<FocusEventArgs>(this, () => selected = slice.Name));
+                builder.AddAttribute(69, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, () => selected = slice.Name));
+                builder.AddAttribute(70, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, e => SelectKey(e, slice.Name)));
+                builder.OpenElement(71, "title");
+                builder.AddContent(72, Describe(slice, data.Scale));
+                builder.CloseElement();
+                builder.CloseElement();
             }
             if (data.OverIncome)
             {
-                __builder.AddMarkupContent(73, "<circle cx=\"160\" cy=\"160\" r=\"146\" fill=\"none\" stroke=\"#E1E6DF\" stroke-width=\"8\"></circle>\n                    ");
-                __builder.OpenElement(74, "circle");
-                __builder.AddAttribute(75, "cx", "160");
-                __builder.AddAttribute(76, "cy", "160");
-                __builder.AddAttribute(77, "r", "146");
-                __builder.AddAttribute(78, "fill", "none");
-                __builder.AddAttribute(79, "stroke", "#426B5B");
-                __builder.AddAttribute(80, "stroke-width", "8");
+                builder.AddMarkupContent(73, "<circle cx=\"160\" cy=\"160\" r=\"146\" fill=\"none\" stroke=\"#E1E6DF\" stroke-width=\"8\"></circle>\n                    ");
+                builder.OpenElement(74, "circle");
+                builder.AddAttribute(75, "cx", "160");
+                builder.AddAttribute(76, "cy", "160");
+                builder.AddAttribute(77, "r", "146");
+                builder.AddAttribute(78, "fill", "none");
+                builder.AddAttribute(79, "stroke", "#426B5B");
+                builder.AddAttribute(80, "stroke-width", "8");
                 // With pathLength 100, the dash array is in percent of the circumference. For
                 // example, coverage 0.8 gives "80 100", an 80% arc. The grey ring drawn just
                 // before it shows the uncovered rest.
-                __builder.AddAttribute(81, "pathLength", "100");
-                __builder.AddAttribute(82, "stroke-dasharray", F((double)data.Coverage * 100) + " 100");
+                builder.AddAttribute(81, "pathLength", "100");
+                builder.AddAttribute(82, "stroke-dasharray", F((double)data.Coverage * 100) + " 100");
                 // SVG circle strokes start at 3 o'clock. Rotating by -90 moves the start to 12
                 // o'clock, which the caption below states.
-                __builder.AddAttribute(83, "transform", "rotate(-90 160 160)");
-                __builder.OpenElement(84, "title");
-                __builder.AddContent(85, "Income covers ");
-                __builder.AddContent(86, data.Coverage.ToString("P1"));
-                __builder.AddContent(87, " of selected spending");
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.AddAttribute(83, "transform", "rotate(-90 160 160)");
+                builder.OpenElement(84, "title");
+                builder.AddContent(85, "Income covers ");
+                builder.AddContent(86, data.Coverage.ToString("P1"));
+                builder.AddContent(87, " of selected spending");
+                builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
             if (data.OverIncome)
             {
-                __builder.OpenElement(88, "p");
-                __builder.AddAttribute(89, "class", "pie-coverage");
-                __builder.AddContent(90, "Income covers ");
-                __builder.OpenElement(91, "strong");
-                __builder.AddContent(92, data.Coverage.ToString("P1"));
-                __builder.CloseElement();
-                __builder.AddMarkupContent(93, " of spending. The outer ring starts at 12 o’clock.");
-                __builder.CloseElement();
+                builder.OpenElement(88, "p");
+                builder.AddAttribute(89, "class", "pie-coverage");
+                builder.AddContent(90, "Income covers ");
+                builder.OpenElement(91, "strong");
+                builder.AddContent(92, data.Coverage.ToString("P1"));
+                builder.CloseElement();
+                builder.AddMarkupContent(93, " of spending. The outer ring starts at 12 o’clock.");
+                builder.CloseElement();
             }
             // The label must match the income basis chosen above: "expected" versus the received
             // (actual) basis.
             if (data.Income == 0)
             {
-                __builder.OpenElement(94, "p");
-                __builder.AddAttribute(95, "class", "fine");
-                __builder.AddContent(96, "No ");
-                __builder.AddContent(97, basis == "expected" ? "expected" : "approved");
-                __builder.AddContent(98, " income for this month. ");
+                builder.OpenElement(94, "p");
+                builder.AddAttribute(95, "class", "fine");
+                builder.AddContent(96, "No ");
+                builder.AddContent(97, basis == "expected" ? "expected" : "approved");
+                builder.AddContent(98, " income for this month. ");
                 if (data.Spending > 0)
                 {
-                    __builder.AddMarkupContent(99, "<span>Slices show shares of spending; income coverage is 0%.</span>");
+                    builder.AddMarkupContent(99, "<span>Slices show shares of spending; income coverage is 0%.</span>");
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
-            __builder.AddMarkupContent(100, "\n        ");
-            __builder.OpenElement(101, "div");
-            __builder.OpenElement(102, "div");
-            __builder.AddAttribute(103, "class", "pie-totals");
-            __builder.OpenElement(104, "div");
-            __builder.AddMarkupContent(105, "<small>Selected spending</small>");
-            __builder.OpenElement(106, "strong");
-            __builder.AddContent(107, data.Spending.ToString("C2"));
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.OpenElement(108, "div");
-            __builder.OpenElement(109, "small");
-            __builder.AddContent(110, basis == "expected" ? "Expected income" : "Approved income");
-            __builder.CloseElement();
-            __builder.OpenElement(111, "strong");
-            __builder.AddContent(112, data.Income.ToString("C2"));
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(113, "\n            ");
-            __builder.OpenElement(114, "p");
-            __builder.AddAttribute(115, "class", "fine");
-            __builder.AddContent(116, "Percentages are of ");
+            builder.CloseElement();
+            builder.AddMarkupContent(100, "\n        ");
+            builder.OpenElement(101, "div");
+            builder.OpenElement(102, "div");
+            builder.AddAttribute(103, "class", "pie-totals");
+            builder.OpenElement(104, "div");
+            builder.AddMarkupContent(105, "<small>Selected spending</small>");
+            builder.OpenElement(106, "strong");
+            builder.AddContent(107, data.Spending.ToString("C2"));
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.OpenElement(108, "div");
+            builder.OpenElement(109, "small");
+            builder.AddContent(110, basis == "expected" ? "Expected income" : "Approved income");
+            builder.CloseElement();
+            builder.OpenElement(111, "strong");
+            builder.AddContent(112, data.Income.ToString("C2"));
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(113, "\n            ");
+            builder.OpenElement(114, "p");
+            builder.AddAttribute(115, "class", "fine");
+            builder.AddContent(116, "Percentages are of ");
             // This wording describes the divisor used for every percentage here, data.Scale. Keep
             // the two in step if either changes.
-            __builder.AddContent(117, data.OverIncome ? "selected spending" : "income");
-            __builder.AddContent(118, ". Tap, hover, or focus a slice for details.");
-            __builder.CloseElement();
-            __builder.AddMarkupContent(119, "\n            ");
-            __builder.OpenElement(120, "div");
-            __builder.AddAttribute(121, "class", "pie-readout");
-            __builder.AddAttribute(122, "role", "status");
+            builder.AddContent(117, data.OverIncome ? "selected spending" : "income");
+            builder.AddContent(118, ". Tap, hover, or focus a slice for details.");
+            builder.CloseElement();
+            builder.AddMarkupContent(119, "\n            ");
+            builder.OpenElement(120, "div");
+            builder.AddAttribute(121, "class", "pie-readout");
+            builder.AddAttribute(122, "role", "status");
             // selected holds a slice name, not an index. If no slice has that name under the
             // current data, the prompt is shown instead of stale details.
-            __builder.AddContent(123,
+            builder.AddContent(123,
                     slices.FirstOrDefault(s => s.Name == selected) is { } s
                         ? Describe(s, data.Scale)
                         : "Choose a slice or budget below.");
-            __builder.CloseElement();
-            __builder.AddMarkupContent(124, "\n            ");
-            __builder.OpenElement(125, "div");
-            __builder.AddAttribute(126, "class", "pie-legend");
+            builder.CloseElement();
+            builder.AddMarkupContent(124, "\n            ");
+            builder.OpenElement(125, "div");
+            builder.AddAttribute(126, "class", "pie-legend");
             foreach (var slice in slices)
             {
-                __builder.OpenElement(127, "button");
-                __builder.AddAttribute(128, "class", selected == slice.Name ? "selected" : "");
-                __builder.AddAttribute(129, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => selected = slice.Name));
-                __builder.OpenElement(130, "span");
-                __builder.AddAttribute(131, "class", "pie-swatch");
-                __builder.AddAttribute(132, "style", "background:" + slice.Color);
-                __builder.CloseElement();
-                __builder.OpenElement(133, "span");
-                __builder.AddContent(134, slice.Name);
-                __builder.CloseElement();
-                __builder.OpenElement(135, "strong");
-                __builder.AddContent(136, slice.Amount.ToString("C2"));
-                __builder.CloseElement();
-                __builder.OpenElement(137, "span");
-                __builder.AddContent(138, (slice.Amount / data.Scale).ToString("P1"));
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(127, "button");
+                builder.AddAttribute(128, "class", selected == slice.Name ? "selected" : "");
+                builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => selected = slice.Name));
+                builder.OpenElement(130, "span");
+                builder.AddAttribute(131, "class", "pie-swatch");
+                builder.AddAttribute(132, "style", "background:" + slice.Color);
+                builder.CloseElement();
+                builder.OpenElement(133, "span");
+                builder.AddContent(134, slice.Name);
+                builder.CloseElement();
+                builder.OpenElement(135, "strong");
+                builder.AddContent(136, slice.Amount.ToString("C2"));
+                builder.CloseElement();
+                builder.OpenElement(137, "span");
+                builder.AddContent(138, (slice.Amount / data.Scale).ToString("P1"));
+                builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
             if (data.Spending == 0)
             {
-                __builder.AddMarkupContent(139, "<p class=\"fine\">No spending matches these filters.</p>");
+                builder.AddMarkupContent(139, "<p class=\"fine\">No spending matches these filters.</p>");
             }
             if (member.Length > 0 || group.Length > 0)
             {
-                __builder.AddMarkupContent(140, "<p class=\"fine\">“Income outside this selection” includes unspent income and income available for other members or groups.</p>");
+                builder.AddMarkupContent(140, "<p class=\"fine\">“Income outside this selection” includes unspent income and income available for other members or groups.</p>");
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(141, "\n    ");
-            __builder.AddMarkupContent(142, "<p class=\"fine\">Includes special-budget spending in the selected month, even when its target is outside the monthly overview. Ignored budgets, transfers, card payments, and savings contributions are excluded.</p>");
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(141, "\n    ");
+            builder.AddMarkupContent(142, "<p class=\"fine\">Includes special-budget spending in the selected month, even when its target is outside the monthly overview. Ignored budgets, transfers, card payments, and savings contributions are excluded.</p>");
+            builder.CloseElement();
         }
 
         [Parameter]
-        public HouseholdBudget.Domain.BudgetState State { get; set; } = new();
+        public BudgetState State { get; set; } = new();
         [Parameter]
         public DateTime Month { get; set; }
         string basis = "actual", member = "", group = "", selected = "";
@@ -340,7 +341,7 @@ namespace HouseholdBudget.Components
         /// whatever the user's culture, and drops trailing zeros after four decimals.
         /// </summary>
         static string F(double n)
-            => n.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
+            => n.ToString("0.####", CultureInfo.InvariantCulture);
         static string Wedge(decimal start, decimal share)
         {
             // An SVG arc whose start and end points coincide draws nothing, so a slice covering
