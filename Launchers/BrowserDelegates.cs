@@ -4,7 +4,7 @@ using WebKit;
 
 internal sealed class BrowserNavigation(bool smoke) : WKNavigationDelegate
 {
-    bool smokeTest = smoke; readonly BrowserDownloads downloads = new();
+    readonly BrowserDownloads downloads = new();
     /// <summary>
     /// Non-local requests are cancelled; local ones the page marks as downloads are saved instead
     /// of loaded.
@@ -18,7 +18,7 @@ internal sealed class BrowserNavigation(bool smoke) : WKNavigationDelegate
     public override void NavigationResponseDidBecomeDownload(WKWebView webView, WKNavigationResponse response, WKDownload download) => download.Delegate = downloads;
     public override async void DidFinishNavigation(WKWebView webView, WKNavigation navigation)
     {
-        if (!smokeTest || !BudgetApp.IsLocal(webView.Url)) return;
+        if (!smoke || !BudgetApp.IsLocal(webView.Url)) return;
         try
         {
             var raw = await webView.EvaluateJavaScriptAsync("document.body.innerText");
@@ -42,7 +42,7 @@ internal sealed class BrowserDialogs : WKUIDelegate
         panel.CanChooseDirectories = false;
         panel.AllowsMultipleSelection = parameters.AllowsMultipleSelection;
         // Any result but OK returns an empty selection.
-        complete(panel.RunModal() == 1 ? panel.Urls : System.Array.Empty<NSUrl>());
+        complete(panel.RunModal() == 1 ? panel.Urls : Array.Empty<NSUrl>());
     }
     public override void RunJavaScriptConfirmPanel(WKWebView webView, string message, WKFrameInfo frame, Action<bool> complete)
     {

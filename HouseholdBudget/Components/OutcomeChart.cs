@@ -14,12 +14,12 @@ public class OutcomeChart : ComponentBase
 {
     [Parameter] public BudgetState State { get; set; } = new();
     [Parameter] public DateTime Month { get; set; }
-    bool daily; int count = 6; OutcomePoint? hovered; string group = "All groups";
+    bool daily; int months = 6; OutcomePoint? hovered; string group = "All groups";
     /// <summary>
     /// Rebuilt from State on every read. Max, X, Points and the render loops each read it again, so
     /// all of them see the same inputs only while the parameters and fields stay unchanged.
     /// </summary>
-    List<OutcomePoint> Series => OutcomeSeries.Build(State, DateOnly.FromDateTime(Month), group, daily, count);
+    List<OutcomePoint> Series => OutcomeSeries.Build(State, DateOnly.FromDateTime(Month), group, daily, months);
     /// <summary>
     /// Rounds the larger of spent or budget up to the next hundred, with 100 as the floor. For
     /// example, a peak of 1234.50 becomes 13 hundreds, so 1300. Series must not be empty, because
@@ -89,17 +89,17 @@ public class OutcomeChart : ComponentBase
         builder.OpenElement(27, "div");
         builder.AddAttribute(28, "class", "chart-caption");
         builder.OpenElement(29, "p");
-        builder.AddContent(30, !daily ? count + " months through " + Month.ToString("MMMM yyyy") : Month.ToString("MMMM yyyy") + " · cumulative net spending");
+        builder.AddContent(30, !daily ? months + " months through " + Month.ToString("MMMM yyyy") : Month.ToString("MMMM yyyy") + " · cumulative net spending");
         builder.CloseElement();
         if (!daily)
         {
             builder.AddMarkupContent(31, "<label class=\"sr-only\" for=\"chart-months\">Chart period</label>");
             builder.OpenElement(32, "select");
             builder.AddAttribute(33, "id", "chart-months");
-            builder.AddAttribute(34, "value", BindConverter.FormatValue(count));
+            builder.AddAttribute(34, "value", BindConverter.FormatValue(months));
             // The binder parses the selected string to an int. Only 3, 6, 12 or 24 can arrive from
             // these options.
-            builder.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder(this, value => { count = value; hovered = null; }, count));
+            builder.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder(this, value => { months = value; hovered = null; }, months));
             builder.SetUpdatesAttributeName("value");
             builder.OpenElement(36, "option"); builder.AddAttribute(37, "value", "3"); builder.AddContent(38, "3 months"); builder.CloseElement();
             builder.OpenElement(39, "option"); builder.AddAttribute(40, "value", "6"); builder.AddContent(41, "6 months"); builder.CloseElement();
@@ -114,19 +114,18 @@ public class OutcomeChart : ComponentBase
         builder.OpenElement(50, "div");
         builder.AddAttribute(51, "class", "chart-readout");
         builder.AddAttribute(52, "role", "status");
-        var current = hovered;
-        if (current is not null)
+        if (hovered is not null)
         {
             builder.OpenElement(53, "span");
-            builder.AddContent(54, current.Date.ToString(daily ? "MMM d, yyyy" : "MMM yyyy"));
+            builder.AddContent(54, hovered.Date.ToString(daily ? "MMM d, yyyy" : "MMM yyyy"));
             builder.CloseElement();
             builder.OpenElement(55, "strong");
             builder.AddContent(56, "Budget ");
-            builder.AddContent(57, current.Budget.ToString("C2"));
+            builder.AddContent(57, hovered.Budget.ToString("C2"));
             builder.CloseElement();
             builder.OpenElement(58, "strong");
             builder.AddContent(59, "Spent ");
-            builder.AddContent(60, current.Spent.ToString("C2"));
+            builder.AddContent(60, hovered.Spent.ToString("C2"));
             builder.CloseElement();
         }
         else builder.AddMarkupContent(61, "<span>Hover or focus a point to see exact amounts.</span>");
@@ -169,7 +168,6 @@ public class OutcomeChart : ComponentBase
         builder.CloseElement();
         for (var index = 0; index < Series.Count; index++)
         {
-            var position = index;
             // p is declared inside the loop, so each handler captures its own point rather than
             // the last one.
             var p = Series[index];
@@ -207,7 +205,7 @@ public class OutcomeChart : ComponentBase
             builder.CloseElement();
             // && binds before ||. Monthly view labels every point up to 12 months and every third
             // point at 24. Daily view labels every fifth day plus the last one.
-            if (!daily && (count <= 12 || position % 3 == 0) || daily && (position % 5 == 0 || position == Series.Count - 1))
+            if (!daily && (months <= 12 || index % 3 == 0) || daily && (index % 5 == 0 || index == Series.Count - 1))
             {
                 builder.OpenElement(111, "g");
                 builder.OpenElement(112, "text");

@@ -2,7 +2,7 @@ using HouseholdBudget.Domain;
 namespace HouseholdBudget.Services;
 public static class PercentageBudgetTests{public static int Run()
 {
-    const int initialPercent=20,changedPercent=5,futurePercent=25,unusedPercent=101;
+    const int initialPercent=20,changedPercent=5,futurePercent=25,invalidPercent=101;
     try
     {
         // Remaining balance is 1200 - 200 = 1000 over one year; 83.39 fixes both the divisor and
@@ -60,7 +60,7 @@ public static class PercentageBudgetTests{public static int Run()
         var copy=BudgetState.Copy(state);Check(copy.Categories.Single(c=>c.Name=="Emergency fund").Color=="#2563EB","category color survives rename and serialization");
         Check(BudgetMath.Target(copy.Plans[0],copy.Categories[0])==864.35m,"backup serialization preserves percentage");
         // 101 is one past the largest allowed percentage, so Validate is expected to reject it.
-        plan.IncomePercentages["Giving"]=unusedPercent;
+        plan.IncomePercentages["Giving"]=invalidPercent;
         try
         {
             // Check(false) throws a plain Exception, not InvalidOperationException, so it escapes
@@ -74,10 +74,7 @@ public static class PercentageBudgetTests{public static int Run()
         // Giving had no percentage, so after the transfer its target equals the source's 864.35.
         Check(!plan.IncomePercentages.ContainsKey("Emergency fund")&&BudgetMath.Target(plan,giving)==864.35m,"budget transfer materializes source amount");
         giving.MinimumGoal=true;
-        // This is the same instance as state, so the transactions below are seen by every later
-        // call that uses state.
-        var goalState=state;
-        goalState.Transactions=[
+        state.Transactions=[
             new(){Date=new(2026,10,1),Category="Giving",Amount=1000m,Kind=TransactionKind.SavingsContribution,Buyer="Sam"},
             new(){Date=new(2026,10,1),Category="Giving",Amount=1000m,Kind=TransactionKind.Transfer}];
         // The 1000 transfer to the same budget must not count again.

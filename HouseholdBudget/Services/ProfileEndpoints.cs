@@ -11,11 +11,9 @@ public static class ProfileEndpoints
         // With no profile yet, the sign-in page shows the setup form instead.
         app.MapGet("/login", (HttpContext context, LocalProfiles profiles, IAntiforgery csrf) => Page(context, profiles, csrf, profiles.NeedsSetup ? "setup" : "login")).AllowAnonymous();
         app.MapGet("/profiles/new", (HttpContext context, LocalProfiles profiles, IAntiforgery csrf) => Page(context, profiles, csrf, "create")).RequireAuthorization();
-        foreach (var endpoint in new[] { "login", "setup", "create", "logout" })
+        foreach (var mode in new[] { "login", "setup", "create", "logout" })
         {
-            // Each mapped handler captures its own mode value.
-            var mode = endpoint;
-            var builder = app.MapPost("/auth/" + endpoint, async (HttpContext context, LocalProfiles profiles, IAntiforgery csrf) =>
+            var builder = app.MapPost("/auth/" + mode, async (HttpContext context, LocalProfiles profiles, IAntiforgery csrf) =>
             {
                 context.Response.Headers.CacheControl = "no-store";
                 // 16 * 1024 = 16384 bytes. Larger declared bodies are refused before the form is
@@ -58,10 +56,10 @@ public static class ProfileEndpoints
                 catch (InvalidOperationException exception) { return Page(context, profiles, csrf, mode, exception.Message); }
             });
             // Logout has no rate limit. The other three share the "local-login" policy.
-            if (endpoint != "logout") builder.RequireRateLimiting("local-login");
+            if (mode != "logout") builder.RequireRateLimiting("local-login");
             // Only login and setup are reachable without a session. Create and logout need an
             // authenticated user.
-            if (endpoint is "login" or "setup") builder.AllowAnonymous(); else builder.RequireAuthorization();
+            if (mode is "login" or "setup") builder.AllowAnonymous(); else builder.RequireAuthorization();
         }
     }
     /// <summary>

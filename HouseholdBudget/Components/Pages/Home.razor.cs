@@ -34,7 +34,7 @@ public partial class Home : ComponentBase
     /// <summary>
     /// One step per tab, in tab order; each step opens its tab.
     /// </summary>
-    private readonly (string Tab, string title, string body)[] tutorial =
+    private readonly (string Tab, string Title, string Body)[] tutorial =
     [
         ("Statements", "Start with your statements", "Upload MACU, USAA or American Express PDFs. Review each import, fix anything that looks wrong, then import it."),
         ("Transactions", "Check the details", "Search and filter every transaction, fix categories and buyers, and let Tallywoven remember a merchant for next time."),
@@ -145,7 +145,7 @@ public partial class Home : ComponentBase
             {
                 // True when the old schedule was calendar; moving into calendar from another
                 // schedule keeps the on-screen plan as that month's plan.
-                var hadRange = s.Schedule.Frequency == "calendar";
+                var wasCalendar = s.Schedule.Frequency == "calendar";
                 s.Schedule = BudgetState.Copy(scheduleDraft);
                 // Per-category schedules are cleared so the one shared schedule applies to every
                 // budget.
@@ -158,7 +158,7 @@ public partial class Home : ComponentBase
                     seed.Month = range.Start.ToString("yyyy-MM");
                     s.PeriodPlans[range.Key] = seed;
                 }
-                if (s.Schedule.Frequency == "calendar" && !hadRange)
+                if (s.Schedule.Frequency == "calendar" && !wasCalendar)
                 {
                     var kept = BudgetState.Copy(plan);
                     kept.Month = range.Start.ToString("yyyy-MM");
@@ -196,7 +196,7 @@ public partial class Home : ComponentBase
     private string BudgetFingerprint() => JsonSerializer.Serialize(new
     {
         plan,
-        states = state.Categories.OrderBy(c => c.Name).Select(c => new { c.Name, c.Group, c.IgnoreInOutcome, c.MinimumGoal })
+        categories = state.Categories.OrderBy(c => c.Name).Select(c => new { c.Name, c.Group, c.IgnoreInOutcome, c.MinimumGoal })
     });
     /// <summary>
     /// An empty baseline means no snapshot was taken and counts as clean; only the Budgets tab is
@@ -241,8 +241,8 @@ public partial class Home : ComponentBase
         editing.MoneyIn = value == "in" ? true : value == "out" ? false : null;
         // When the kind implies the opposite direction, it becomes Income or Purchase to match;
         // kinds with no direction stay.
-        if (editing.MoneyIn is bool money && TransactionFlow.KindDirection(editing.Kind) is bool kind && money != kind)
-            editing.Kind = money ? TransactionKind.Income : TransactionKind.Expense;
+        if (editing.MoneyIn is bool moneyIn && TransactionFlow.KindDirection(editing.Kind) is bool kindMoneyIn && moneyIn != kindMoneyIn)
+            editing.Kind = moneyIn ? TransactionKind.Income : TransactionKind.Expense;
         // Only purchases can be subscriptions.
         if (editing != null && editing.Kind != TransactionKind.Expense) editing.Subscription = false;
         ResetBulk();
