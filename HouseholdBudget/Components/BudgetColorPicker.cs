@@ -25,7 +25,7 @@ public class BudgetColorPicker : ComponentBase
     private string error = "";
 
     [Parameter]
-    public string Value { get; set; } = "#64816F";
+    public string Value { get; set; } = Domain.BudgetColor.Default;
 
     [Parameter]
     public EventCallback<string> ValueChanged { get; set; }

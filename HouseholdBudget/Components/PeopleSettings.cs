@@ -28,7 +28,7 @@ public class PeopleSettings : ComponentBase
         foreach (var key in snapshot.AccountBuyers.Keys) accounts.TryAdd(key, key);
         // A failed bank listing keeps the statement accounts collected so far and only sets the
         // notice.
-        if (Plaid.Enabled) try { foreach (var connection in await Plaid.List()) foreach (var account in connection.Accounts) accounts["plaid:" + connection.Id + ":" + account.Key] = "Bank · " + account.Value; } catch { error = "Connected accounts could not be loaded. Statement accounts are still available."; }
+        if (Plaid.Enabled) try { foreach (var connection in await Plaid.List()) foreach (var account in connection.Accounts) accounts[PlaidSandboxService.AccountKey(connection.Id, account.Key)] = "Bank · " + account.Value; } catch { error = "Connected accounts could not be loaded. Statement accounts are still available."; }
     }
     void Edit(BudgetMember member) { original = member.Name; name = member.Name; }
     /// <summary>

@@ -204,7 +204,7 @@ public sealed class Category
     public bool Archived { get; set; }
     public bool IncludeMonthly { get; set; }
     public decimal TotalTarget { get; set; }
-    public string Color { get; set; } = "#64816F";
+    public string Color { get; set; } = BudgetColor.Default;
     public DateOnly Starts { get; set; } = DateOnly.FromDateTime(DateTime.Today);
     public DateOnly Ends { get; set; } = DateOnly.FromDateTime(DateTime.Today);
     public Dictionary<string, decimal> Allocations { get; set; } = [];

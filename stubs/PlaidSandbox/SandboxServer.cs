@@ -59,7 +59,7 @@ sealed class SandboxBank(string? clientId, string? secret)
     static string NewId() => Convert.ToHexString(Guid.NewGuid().ToByteArray()).ToLowerInvariant()[..24];
 
     static (int, JsonObject) Error(string type, string code, string message) =>
-        (400, new JsonObject { ["error_type"] = type, ["error_code"] = code, ["error_message"] = message, ["display_message"] = null });
+        (StatusCodes.Status400BadRequest, new JsonObject { ["error_type"] = type, ["error_code"] = code, ["error_message"] = message, ["display_message"] = null });
 
     public (int Status, JsonObject Body) Handle(string path, JsonObject? body)
     {
@@ -79,7 +79,7 @@ sealed class SandboxBank(string? clientId, string? secret)
                 items[item.Id] = item;
                 var token = "public-sandbox-" + Guid.NewGuid();
                 publicTokens[token] = item.Id;
-                return (200, new JsonObject { ["public_token"] = token });
+                return (StatusCodes.Status200OK, new JsonObject { ["public_token"] = token });
             }
             if (path == "/item/public_token/exchange")
             {
@@ -88,7 +88,7 @@ sealed class SandboxBank(string? clientId, string? secret)
                     return Error("INVALID_INPUT", "INVALID_PUBLIC_TOKEN", "The public token is unknown or already used.");
                 var access = "access-sandbox-" + Guid.NewGuid();
                 accessTokens[access] = itemId;
-                return (200, new JsonObject { ["access_token"] = access, ["item_id"] = itemId });
+                return (StatusCodes.Status200OK, new JsonObject { ["access_token"] = access, ["item_id"] = itemId });
             }
             if (!accessTokens.TryGetValue(Text("access_token"), out var id) || !items.TryGetValue(id, out var found))
                 return Error("INVALID_INPUT", "INVALID_ACCESS_TOKEN", "The access token is unknown or its item was removed.");
@@ -96,7 +96,7 @@ sealed class SandboxBank(string? clientId, string? secret)
             {
                 items.Remove(id);
                 foreach (var key in accessTokens.Where(p => p.Value == id).Select(p => p.Key).ToList()) accessTokens.Remove(key);
-                return (200, new JsonObject());
+                return (StatusCodes.Status200OK, new JsonObject());
             }
             return Sync(found, Text("cursor"), body["count"] is JsonValue c && c.TryGetValue<int>(out var n) ? n : 100);
         }
@@ -118,7 +118,7 @@ sealed class SandboxBank(string? clientId, string? secret)
         }
         var page = item.Log.Skip(position).Take(Math.Min(count, PageSize)).ToList();
         int next = position + page.Count;
-        return (200, new JsonObject
+        return (StatusCodes.Status200OK, new JsonObject
         {
             ["accounts"] = new JsonArray(item.Accounts.Select(a => (JsonNode)AccountJson(item, a)).ToArray()),
             ["added"] = new JsonArray(page.Where(c => c.Added).Select(c => (JsonNode)TxnJson(c.Txn)).ToArray()),
