@@ -9,8 +9,8 @@ namespace HouseholdBudget.Services;
 /// </summary>
 public static class ImportOverlap
 {
-    public static bool Overlaps(BudgetState s, DateOnly date, decimal amount, bool fromBank) =>
-        s.Transactions.Any(t => t.Date == date && t.Amount == amount && (fromBank ? t.SourceKey.StartsWith("plaid-", StringComparison.Ordinal) : t.StatementId.Length > 0));
+    public static bool Overlaps(BudgetState s, DateOnly date, decimal amount, bool againstBankRows) =>
+        s.Transactions.Any(t => t.Date == date && t.Amount == amount && (againstBankRows ? t.SourceKey.StartsWith("plaid-", StringComparison.Ordinal) : t.StatementId.Length > 0));
 
     public static void FlagStatement(BudgetState s, Statement statement)
     {

@@ -239,7 +239,7 @@ public sealed class PlaidSandboxService(IConfiguration config, BudgetStore store
 
     public Task SetAutoImport(string item, bool on) => Change(list => Find(list, item).AutoImport = on);
 
-    private static bool Overlaps(BudgetState s, PlaidRow row) => ImportOverlap.Overlaps(s, row.Date, Math.Abs(row.Amount), fromBank: false);
+    private static bool Overlaps(BudgetState s, PlaidRow row) => ImportOverlap.Overlaps(s, row.Date, Math.Abs(row.Amount), againstBankRows: false);
 
     /// <summary>
     /// A modified row keeps its imported flag; the budget row made from it is never changed.

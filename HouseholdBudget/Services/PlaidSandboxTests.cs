@@ -32,7 +32,7 @@ public static class PlaidSandboxTests
             Check((await service.List())[0].Token == "", "token omitted from UI");
             handler.FailSecondPage = true;
             // The thrown Exception is not an InvalidOperationException, so it escapes the catch
-            // and fails the run if Sync succeeds. The same pattern is used at 44, 48 and 87.
+            // and fails the run if Sync succeeds. The same pattern is used for the failures below.
             try { await service.Sync("item"); throw new Exception("Page failure not propagated"); }
             catch (InvalidOperationException) { }
             var afterFailure = await service.List();

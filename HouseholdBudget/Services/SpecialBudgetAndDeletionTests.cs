@@ -53,7 +53,7 @@ public static class SpecialBudgetAndDeletionTests
         state.Transactions.Add(refund);DeletionOperations.Delete(state,[refund.Id]);DeletionOperations.Delete(state,[bank.Id]);
         DeletionOperations.Restore(state,refund.Id);
         Check(state.Transactions.Single(x=>x.Id==refund.Id).RefundFor=="","refund restored without missing purchase returns to review");
-        var key=Path.Combine(root,"tmp",$"b03-tests-{Guid.NewGuid():N}"); var store=new BudgetStore(root,key);
+        var dataDirectory=Path.Combine(root,"tmp",$"b03-tests-{Guid.NewGuid():N}"); var store=new BudgetStore(root,dataDirectory);
         // Needs at least one PDF in Statements, since First throws on an empty folder.
         var pdf=Directory.GetFiles(Path.Combine(root,"Statements"),"*.pdf").First();
         var statement=store.AddStatement(File.ReadAllBytes(pdf),Path.GetFileName(pdf)); var original=store.Import(statement.Id);

@@ -11,17 +11,17 @@ public static class StatementDirectionTests
             // Each spelling, including trailing minus, parentheses, Unicode minus and a currency
             // prefix, must read as the same -25.
             foreach (var text in new[] { "-25.00", "25.00-", "(25.00)", "−25.00", "$-25.00" })
-                Ng(StatementDirection.Balance(text) == -25m, "Negative format " + text);
-            Ng(StatementDirection.FromBalances(100, 75, 25) == false, "Unsigned withdrawal from balance");
+                Check(StatementDirection.Balance(text) == -25m, "Negative format " + text);
+            Check(StatementDirection.FromBalances(100, 75, 25) == false, "Unsigned withdrawal from balance");
             // FromBalances(previous, current, amount) gives true for money in, false for money out
             // and null when undecided; -25 to 25 is a rise of exactly 50 across zero.
-            Ng(StatementDirection.FromBalances(-25, 25, 50) == true, "Deposit crosses overdraft");
-            Ng(StatementDirection.FromBalances(25, -25, 50) == false, "Withdrawal crosses overdraft");
-            Ng(StatementDirection.FromBalances(100, 100, 25) == null, "Unchanged balance is not evidence");
+            Check(StatementDirection.FromBalances(-25, 25, 50) == true, "Deposit crosses overdraft");
+            Check(StatementDirection.FromBalances(25, -25, 50) == false, "Withdrawal crosses overdraft");
+            Check(StatementDirection.FromBalances(100, 100, 25) == null, "Unchanged balance is not evidence");
             // A change of 25.01 does not equal the amount 25, so no direction is inferred.
-            Ng(StatementDirection.FromBalances(100, 74.99m, 25) == null, "Mismatch must not guess");
+            Check(StatementDirection.FromBalances(100, 74.99m, 25) == null, "Mismatch must not guess");
             // On a card the balance is debt, so 100 rising to 125 is outgoing.
-            Ng(StatementDirection.FromBalances(100, 125, 25, debt: true) == false, "Debt increase is outgoing");
+            Check(StatementDirection.FromBalances(100, 125, 25, debt: true) == false, "Debt increase is outgoing");
 
             var state = new BudgetState();
             // Page two continues checking from 125 without a new beginning balance, while savings
@@ -49,26 +49,26 @@ public static class StatementDirectionTests
                 }
             };
             var parser = new StatementParser();
-            var sections = parser.ParseLines(lines, "test.pdf", state, "test");
-            Ng(!sections.HasParseErrors && sections.Draft.Select(t => t.MoneyIn).SequenceEqual([false, true, false, true]), "Page continuation and accounts reconcile independently");
-            Ng(sections.Draft[0].Kind == TransactionKind.Unknown && sections.Draft[1].Kind == TransactionKind.Deposit, "Balance direction determines transaction type");
-            Ng(sections.Draft.All(t => t.Notes.Contains("verified by running balance")), "Verification evidence preserved");
-            state.Transactions.AddRange(sections.Draft);
+            var parsed = parser.ParseLines(lines, "test.pdf", state, "test");
+            Check(!parsed.HasParseErrors && parsed.Draft.Select(t => t.MoneyIn).SequenceEqual([false, true, false, true]), "Page continuation and accounts reconcile independently");
+            Check(parsed.Draft[0].Kind == TransactionKind.Unknown && parsed.Draft[1].Kind == TransactionKind.Deposit, "Balance direction determines transaction type");
+            Check(parsed.Draft.All(t => t.Notes.Contains("verified by running balance")), "Verification evidence preserved");
+            state.Transactions.AddRange(parsed.Draft);
             // Once the first drafts are in state, parsing the same lines again must flag every
             // row.
-            Ng(parser.ParseLines(lines, "test.pdf", state, "test").Draft.All(t => t.Duplicate), "Repeat imports remain duplicates");
+            Check(parser.ParseLines(lines, "test.pdf", state, "test").Draft.All(t => t.Duplicate), "Repeat imports remain duplicates");
 
             // 100 to 60 does not match 25, but the next row is checked against the printed 60, so
             // 60 to 65 is still a deposit of 5.
             lines = [new List<string> { "Mountain America", "Statement For: 09/01/2026 - 09/30/2026", "CHECKING ID 01 Beginning Balance 100.00", "09/01 Shop 25.00 60.00", "09/02 Deposit 5.00 65.00", "Ending Balance 65.00" }];
-            sections = parser.ParseLines(lines, "test.pdf", new BudgetState(), "test");
-            Ng(sections.HasParseErrors && !sections.Draft[0].Reviewed && sections.Draft[0].Suggestion.Contains("Review money"), "Mismatch requires review");
-            Ng(sections.Draft[1].MoneyIn == true, "Mismatch does not corrupt next adjacent balance");
+            parsed = parser.ParseLines(lines, "test.pdf", new BudgetState(), "test");
+            Check(parsed.HasParseErrors && !parsed.Draft[0].Reviewed && parsed.Draft[0].Suggestion.Contains("Review money"), "Mismatch requires review");
+            Check(parsed.Draft[1].MoneyIn == true, "Mismatch does not corrupt next adjacent balance");
             // This replaces the Shop row, so the deposit becomes Draft[0] with no trusted balance
             // before it.
             lines[0][3] = "09/01 unreadable row";
-            sections = parser.ParseLines(lines, "test.pdf", new BudgetState(), "test");
-            Ng(sections.HasParseErrors && sections.Draft[0].Notes.Contains("No reliable preceding"), "Skipped row breaks balance chain");
+            parsed = parser.ParseLines(lines, "test.pdf", new BudgetState(), "test");
+            Check(parsed.HasParseErrors && parsed.Draft[0].Notes.Contains("No reliable preceding"), "Skipped row breaks balance chain");
             // The filter matches "MACU statement" only, so the Visa files are listed separately
             // below. A missing Statements folder throws and Run returns 1.
             var files = Directory.GetFiles("Statements", "*.pdf").Where(f => Path.GetFileName(f).Contains("MACU statement", StringComparison.OrdinalIgnoreCase));
@@ -76,13 +76,13 @@ public static class StatementDirectionTests
             {
                 var document = parser.Parse(File.ReadAllBytes(file), Path.GetFileName(file), new BudgetState());
                 if (document.HasParseErrors) foreach (var warning in document.Warnings) Console.WriteLine(warning);
-                Ng(!document.HasParseErrors, Path.GetFileName(file) + " running and closing balances reconcile");
+                Check(!document.HasParseErrors, Path.GetFileName(file) + " running and closing balances reconcile");
             }
             foreach (var name in new[] { "jordan MACU Visa statement 6.26.pdf", "jordan MACU Visa statement 7.26.pdf", "jordan MACU VISA statement 8.26.pdf", "jordan USAA VISA statement 8.26.pdf", "jordan USAA VISA statement 9.26.pdf" })
             {
                 var document = parser.Parse(File.ReadAllBytes(Path.Combine("Statements", name)), name, new BudgetState());
                 if (document.HasParseErrors) foreach (var warning in document.Warnings) Console.WriteLine(warning);
-                Ng(!document.HasParseErrors, name + " purchases reconcile");
+                Check(!document.HasParseErrors, name + " purchases reconcile");
             }
 
             var original = new Transaction { StatementId = "sample", Original = "Deposit Cash", Merchant = "Cash", Date = new DateOnly(2026, 9, 8), Amount = 1488, Account = "checking", MoneyIn = true, ManuallyEdited = true };
@@ -92,20 +92,20 @@ public static class StatementDirectionTests
             var older = new Statement { Draft = [BudgetState.Copy(original)] };
             // The older draft holds one copy of the edited original, so only the unedited twin is
             // offered for removal.
-            Ng(SummaryDuplicateRepair.Find(budget, statement, older).Single().OriginalId == original.Id, "Summary cleanup preserves edited original");
+            Check(SummaryDuplicateRepair.Find(budget, statement, older).Single().OriginalId == original.Id, "Summary cleanup preserves edited original");
             duplicate.ManuallyEdited = true;
-            Ng(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Edited summary copies require manual review");
+            Check(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Edited summary copies require manual review");
             duplicate.ManuallyEdited = false;
             // Two equal deposits in the older draft may both be genuine, so nothing is removed.
             older.Draft.Add(BudgetState.Copy(original));
-            Ng(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Equal legitimate deposits are ambiguous and kept");
+            Check(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Equal legitimate deposits are ambiguous and kept");
             // Each mutation is undone before the next check, so every case tests one condition.
             older.Draft.RemoveAt(1);
             duplicate.MoneyIn = false;
-            Ng(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Equal outgoing amount is not a deposit duplicate");
+            Check(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Equal outgoing amount is not a deposit duplicate");
             duplicate.MoneyIn = true;
             budget.Transactions.Add(new Transaction { RefundFor = duplicate.Id });
-            Ng(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Linked transactions are preserved");
+            Check(SummaryDuplicateRepair.Find(budget, statement, older).Count == 0, "Linked transactions are preserved");
 
             // A GUID folder keeps each run's store apart from earlier runs.
             var store = new BudgetStore(Path.GetFullPath(Path.Combine("tmp", "replacement-test-" + Guid.NewGuid().ToString("N"))), null, null);
@@ -115,31 +115,31 @@ public static class StatementDirectionTests
             // Any other InvalidOperationException leaves conflicted false, which fails the check.
             try { store.AddStatement(bytes, "renamed.pdf"); }
             catch (InvalidOperationException ex) { conflicted = ex is StatementUploadConflict; }
-            Ng(conflicted, "Active identical contents blocked regardless of filename");
+            Check(conflicted, "Active identical contents blocked regardless of filename");
             store.Update(s => { var row = s.Statements.Single(t => t.Id == firstUpload.Id); row.PdfRemoved = true; row.Imported = true; });
             var replacement = store.AddStatement(bytes, "statement.pdf");
-            Ng(replacement.Id != firstUpload.Id && !replacement.Imported && !replacement.PdfRemoved && store.Read().Statements.Count == 2, "Removed legacy PDF does not restore itself on reupload");
+            Check(replacement.Id != firstUpload.Id && !replacement.Imported && !replacement.PdfRemoved && store.Read().Statements.Count == 2, "Removed legacy PDF does not restore itself on reupload");
             // One extra byte changes the contents and hash but keeps the filename.
             var newBytes = bytes.Concat(new byte[] { 10 }).ToArray();
             conflicted = false;
             try { store.AddStatement(newBytes, "statement.pdf"); }
             catch (StatementUploadConflict) { conflicted = true; }
-            Ng(conflicted, "Same filename with changed contents requests replacement");
+            Check(conflicted, "Same filename with changed contents requests replacement");
             var keptRow = new Transaction { StatementId = replacement.Id, Original = "Keep my edit", Merchant = "My label", ManuallyEdited = true, Amount = 12, Date = new DateOnly(2026, 9, 1) };
             store.Update(s => s.Transactions.Add(keptRow));
             var replaced = store.ReplaceStatementPdf(replacement.Id, newBytes, "statement.pdf", store.Read().Revision);
             // Single also shows that replacement added no transactions beside the edited row.
-            Ng(replaced.Id == replacement.Id && store.Read().Transactions.Single().Merchant == "My label", "Explicit replacement preserves identity and user edits");
-            Ng(replaced.Hash != replacement.Hash && File.ReadAllBytes(store.StatementPath(replaced.Id)).SequenceEqual(newBytes), "Replacement writes the newly selected PDF contents");
+            Check(replaced.Id == replacement.Id && store.Read().Transactions.Single().Merchant == "My label", "Explicit replacement preserves identity and user edits");
+            Check(replaced.Hash != replacement.Hash && File.ReadAllBytes(store.StatementPath(replaced.Id)).SequenceEqual(newBytes), "Replacement writes the newly selected PDF contents");
             store.DeleteStatementPdf(replacement.Id, store.Read().Revision);
-            Ng(!File.Exists(store.StatementPath(replacement.Id)) && store.Read().Statements.Single(t => t.Id == replacement.Id).PdfDeleted, "Permanent deletion removes stored PDF");
+            Check(!File.Exists(store.StatementPath(replacement.Id)) && store.Read().Statements.Single(t => t.Id == replacement.Id).PdfDeleted, "Permanent deletion removes stored PDF");
             using (var backupArchive = new System.IO.Compression.ZipArchive(new MemoryStream(store.Backup())))
-                Ng(backupArchive.GetEntry("statements/" + replacement.Id + ".pdf") is null, "Future backups do not include deleted PDF");
+                Check(backupArchive.GetEntry("statements/" + replacement.Id + ".pdf") is null, "Future backups do not include deleted PDF");
             // This backup is taken after deletion, so restoring it must not bring the PDF back.
             store.Restore(store.Backup());
-            Ng(!File.Exists(store.StatementPath(replacement.Id)), "Backup restore supports deleted PDF metadata without recovery");
+            Check(!File.Exists(store.StatementPath(replacement.Id)), "Backup restore supports deleted PDF metadata without recovery");
             var reupload = store.AddStatement(bytes, "statement.pdf");
-            Ng(reupload.Id != replacement.Id && !reupload.Imported, "Reupload after permanent deletion creates fresh review");
+            Check(reupload.Id != replacement.Id && !reupload.Imported, "Reupload after permanent deletion creates fresh review");
             Console.WriteLine("Statement direction checks passed.");
             return 0;
         }
@@ -149,7 +149,7 @@ public static class StatementDirectionTests
     /// <summary>
     /// The first failure throws, which stops Run, and its catch returns 1.
     /// </summary>
-    internal static void Ng(bool ok, string name)
+    internal static void Check(bool ok, string name)
     {
         if (!ok) throw new Exception(name);
         Console.WriteLine("PASS " + name);
