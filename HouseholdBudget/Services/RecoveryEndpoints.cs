@@ -1,8 +1,5 @@
-using HouseholdBudget.Domain;
 using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.RateLimiting;
-using System.Text.Encodings.Web;
 namespace HouseholdBudget.Services;
 public static class RecoveryEndpoints{
  static string E(string value)=>System.Net.WebUtility.HtmlEncode(value);

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using HouseholdBudget.Domain;
 
 namespace HouseholdBudget.Services;

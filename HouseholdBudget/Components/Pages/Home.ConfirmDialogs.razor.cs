@@ -1,9 +1,5 @@
 using Microsoft.AspNetCore.Components;
-using HouseholdBudget.Domain;
 using HouseholdBudget.Services;
-using System.IO.Compression;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
 
 namespace HouseholdBudget.Components.Pages;
 

@@ -1,9 +1,4 @@
-using System.Collections.Concurrent;
-using HouseholdBudget.Domain;
-using HouseholdBudget.Services;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Forms;
-using Microsoft.AspNetCore.Components.Routing;
 
 namespace HouseholdBudget.Components.Pages;
 
