@@ -4,7 +4,7 @@ using static HouseholdBudget.Tests.StatementTests;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 11: the Accounts tab of Home on an imported statement.</summary>
+/// <summary>The Accounts tab of Home on an imported statement.</summary>
 public class AccountTests : BunitContext
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hb-accounts-" + Guid.NewGuid().ToString("N"));

@@ -8,7 +8,7 @@ using static HouseholdBudget.Tests.StatementTests;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 8: the Budgets tab of Home, and the period and plan rules it rests on.</summary>
+/// <summary>The Budgets tab of Home, and the period and plan rules it rests on.</summary>
 public class BudgetTests : BunitContext
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hb-budgets-" + Guid.NewGuid().ToString("N"));

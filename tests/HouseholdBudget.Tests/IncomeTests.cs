@@ -6,7 +6,7 @@ using static HouseholdBudget.Tests.StatementTests;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 10: the Income tab of Home on deposits awaiting approval.</summary>
+/// <summary>The Income tab of Home on deposits awaiting approval.</summary>
 public class IncomeTests : BunitContext
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hb-income-" + Guid.NewGuid().ToString("N"));

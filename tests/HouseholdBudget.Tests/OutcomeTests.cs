@@ -5,7 +5,7 @@ using static HouseholdBudget.Tests.StatementTests;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 9: the Outcome tab of Home on an imported statement and manual transactions.</summary>
+/// <summary>The Outcome tab of Home on an imported statement and manual transactions.</summary>
 public class OutcomeTests : BunitContext
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hb-outcome-" + Guid.NewGuid().ToString("N"));

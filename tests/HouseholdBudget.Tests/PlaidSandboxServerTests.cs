@@ -5,7 +5,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Issue 5: the service against the sandbox stand-in (stubs/PlaidSandbox) on a free loopback port.</summary>
+/// <summary>The service against the sandbox stand-in (stubs/PlaidSandbox) on a free loopback port.</summary>
 public class PlaidSandboxServerTests
 {
     [Fact]

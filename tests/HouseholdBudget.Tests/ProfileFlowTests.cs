@@ -2,7 +2,7 @@ using System.Net;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Jobs 1 to 5: start, first-run setup, sign in and out, another profile, password and recovery.</summary>
+/// <summary>Start, first-run setup, sign in and out, another profile, password and recovery.</summary>
 public class ProfileFlowTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using static HouseholdBudget.Tests.StatementTests;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 12: Settings in Home for the signed-in Personal profile, the /backup download, and the rules behind them.</summary>
+/// <summary>Settings in Home for the signed-in Personal profile, the /backup download, and the rules behind them.</summary>
 public class SettingsTests : BunitContext
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hb-settings-" + Guid.NewGuid().ToString("N"));

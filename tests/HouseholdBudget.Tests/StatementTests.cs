@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 6: the Statements tab of Home on generated statement PDFs, the stored PDF address, and the import rules.</summary>
+/// <summary>The Statements tab of Home on generated statement PDFs, the stored PDF address, and the import rules.</summary>
 public class StatementTests : BunitContext
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hb-statements-" + Guid.NewGuid().ToString("N"));

@@ -6,7 +6,7 @@ using static HouseholdBudget.Tests.StatementTests;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 7: the Transactions tab of Home on an imported generated statement, the CSV address, and the edit rules.</summary>
+/// <summary>The Transactions tab of Home on an imported generated statement, the CSV address, and the edit rules.</summary>
 public class TransactionTests : BunitContext
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hb-transactions-" + Guid.NewGuid().ToString("N"));

@@ -4,7 +4,7 @@ using HouseholdBudget.Services;
 
 namespace HouseholdBudget.Tests;
 
-/// <summary>Job 13: a new budget starts from the reference workbook under the data root.</summary>
+/// <summary>A new budget starts from the reference workbook under the data root.</summary>
 public class WorkbookTests
 {
     const string Main = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
